@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         string? FilePath,
         string Mode,
         bool IsDirty,
-        ICSharpCode.AvalonEdit.Document.ITextSource TextSnapshot,
+        ICSharpCode.AvalonEdit.Document.ITextSource? TextSnapshot,
         int SelectionStart,
         int SelectionLength,
         int CaretOffset,

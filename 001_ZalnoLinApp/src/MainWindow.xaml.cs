@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -720,5 +721,20 @@ public partial class MainWindow
         // FileDialog.FilterIndex is one-based, hence the +1. An extension that no filter lists
         // selects the last entry rather than leaving the index at -1 or 0.
         return (index < 0 ? SaveFilters.Length - 1 : index) + 1;
+    }
+
+    private static string ApplicationVersion
+    {
+        get
+        {
+            var assembly = System.Reflection.Assembly.GetEntryAssembly();
+            var information = assembly?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            // Anything after '+' in the informational version is dropped, so "1.2.3+abc" shows as
+            // "1.2.3".
+            if (!string.IsNullOrWhiteSpace(information)) return information.Split('+')[0];
+            // Without an informational version the assembly version is cut to three parts, and
+            // "Unknown" is used when neither exists.
+            return assembly?.GetName().Version?.ToString(3) ?? "Unknown";
+        }
     }
 }

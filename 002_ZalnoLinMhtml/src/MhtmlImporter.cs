@@ -106,15 +106,15 @@ public static partial class MhtmlImporter
         var bytes = stream.ToArray();
         // A byte-order mark takes precedence over the declared charset and is excluded from the
         // returned text.
-        if (bytes.AsSpan().StartsWith([0xFF, 0xFE]))
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFF, 0xFE]))
         {
             return Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
         }
-        if (bytes.AsSpan().StartsWith([0xFE, 0xFF]))
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFE, 0xFF]))
         {
             return Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2);
         }
-        if (bytes.AsSpan().StartsWith([0xEF, 0xBB, 0xBF]))
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xEF, 0xBB, 0xBF]))
         {
             return Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3);
         }
@@ -216,9 +216,9 @@ public static partial class MhtmlImporter
         }
         // Octet-stream parts are sniffed by signature, then by file extension; if neither matches,
         // the type stays application/octet-stream.
-        if (bytes.AsSpan().StartsWith([0x89, 0x50, 0x4E, 0x47])) return "image/png";
-        if (bytes.AsSpan().StartsWith([0xFF, 0xD8, 0xFF])) return "image/jpeg";
-        if (bytes.AsSpan().StartsWith([0x47, 0x49, 0x46, 0x38])) return "image/gif";
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0x89, 0x50, 0x4E, 0x47])) return "image/png";
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0xFF, 0xD8, 0xFF])) return "image/jpeg";
+        if (bytes.AsSpan().StartsWith((ReadOnlySpan<byte>)[0x47, 0x49, 0x46, 0x38])) return "image/gif";
         return Path.GetExtension(part.ContentLocation is { } location ? FileName(location) : "").ToLowerInvariant() switch
         {
             ".png" => "image/png",

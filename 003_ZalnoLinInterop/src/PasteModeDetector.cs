@@ -14,17 +14,17 @@ public static class PasteModeDetector
         ArgumentNullException.ThrowIfNull(currentText);
         ArgumentNullException.ThrowIfNull(pastedText);
 
-        // Only a fresh untitled empty document still in Plainfile adopts a mode. If text was typed
+        // Only a fresh untitled empty document still in Plain adopts a mode. If text was typed
         // and deleted, isDirty keeps it, so the mode stays unchanged.
         if (currentText.Length != 0 || filePath is not null || isDirty ||
-            currentMode != RenderMode.Plainfile || pastedText.Length == 0)
+            currentMode != RenderMode.Plain || pastedText.Length == 0)
         {
             return null;
         }
 
         var mode = SwiftEngine.DetectRenderMode(pastedText);
         // Plain results mean there is nothing to switch to.
-        return mode is RenderMode.Plainfile or RenderMode.Plaintext
+        return mode is RenderMode.Plain
             ? null
             : mode;
     }
