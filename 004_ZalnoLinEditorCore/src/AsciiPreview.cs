@@ -12,7 +12,7 @@ public static class AsciiPreview
     /// <param name="rows">The rows to show.</param>
     /// <param name="showOffsets">Show each row's hexadecimal offset.</param>
     /// <param name="scope">Short label for what was scanned.</param>
-    /// <param name="theme">The requested theme, or <see cref="RenderTheme.Auto"/> for the system one.</param>
+    /// <param name="theme">The requested theme, or <see cref="RenderTheme.System"/> for the system one.</param>
     /// <returns>A complete HTML page.</returns>
     public static string Html(
         IReadOnlyList<AsciiString> rows,
@@ -24,7 +24,7 @@ public static class AsciiPreview
         ArgumentNullException.ThrowIfNull(rows);
         ArgumentNullException.ThrowIfNull(scope);
 
-        // Any theme other than Light or Dark, Auto included, becomes "light dark", so the page
+        // Any theme other than Light or Dark, System included, becomes "light dark", so the page
         // follows the system scheme.
         var colorScheme = theme switch
         {

@@ -26,9 +26,9 @@ public static partial class AtomicSourceConstruct
 
     /// <summary>
     /// The atomic span adjacent to <paramref name="offset"/> in the
-    /// document, as (start, length). <see cref="AtomicDirection.RightOfCaret"/>
+    /// document, as (start, length). <see cref="AtomicDirection.Forward"/>
     /// pairs the probe with the span's start, allowing only whitespace
-    /// between; <see cref="AtomicDirection.LeftOfCaret"/> with its end,
+    /// between; <see cref="AtomicDirection.Backward"/> with its end,
     /// directly.
     /// </summary>
     public static (int Start, int Length)? SpanAdjacentTo(int offset, string source, AtomicDirection direction)
@@ -44,7 +44,7 @@ public static partial class AtomicSourceConstruct
         // skipped to find the construct.
         var probe = offset;
         // Before any regex work, a caret not directly after '>', ')' or '`' is rejected.
-        if (direction == AtomicDirection.LeftOfCaret)
+        if (direction == AtomicDirection.Backward)
         {
             // Preceded directly by a tag close, parenthesis or backtick.
             if (offset == 0 || !IsCloser(source[offset - 1]))
@@ -85,7 +85,7 @@ public static partial class AtomicSourceConstruct
                 var end = start + match.Length;
                 // The character that must lie inside the match: the one before the caret when
                 // looking left, the first one past the separator when looking right.
-                var probed = direction == AtomicDirection.LeftOfCaret ? offset - 1 : probe;
+                var probed = direction == AtomicDirection.Backward ? offset - 1 : probe;
                 if (probed < start || probed >= end)
                 {
                     continue;
@@ -93,11 +93,11 @@ public static partial class AtomicSourceConstruct
 
                 // Containing the probe is not enough; the span's edge must sit exactly at the
                 // caret or probe.
-                if (direction == AtomicDirection.LeftOfCaret ? offset == end : probe == start)
+                if (direction == AtomicDirection.Backward ? offset == end : probe == start)
                 {
                     // Looking right, the span starts at the caret, so skipped whitespace is
                     // deleted too: offset 10, probe 12, end 30 gives (10, 20).
-                    return direction == AtomicDirection.LeftOfCaret
+                    return direction == AtomicDirection.Backward
                         ? (start, end - start)
                         : (offset, end - offset);
                 }

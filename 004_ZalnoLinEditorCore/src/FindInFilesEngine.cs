@@ -179,7 +179,7 @@ public static class FindInFilesEngine
         string extension = Path.GetExtension(path);
         switch (filters.TypeFilter)
         {
-            case FindInFilesTypeFilter.Default:
+            case FindInFilesTypeFilter.SupportedText:
                 return !FindInFilesDefaults.BinaryExtensions.Contains(extension)
                     && (FileTypes.OpenWithExtensions.Contains(extension.ToLowerInvariant())
                         || Snippets.IsShellFile(path));

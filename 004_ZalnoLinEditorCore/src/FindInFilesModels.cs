@@ -20,7 +20,7 @@ public sealed record FindInFilesHit(
 public sealed record FindInFilesFileResult(
     string Id,
     Guid? DocumentId,
-    string FilePath,
+    string? FilePath,
     string Title,
     string Detail,
     IReadOnlyList<FindInFilesHit> Hits);

@@ -142,7 +142,7 @@ public static class RenderPaneSourceEditing
         var indent = LeadingWhitespace(line);
         foreach (var marker in BulletMarkers)
         {
-            if (!trimmed.StartsWith(marker, StringComparison.Ordinal)) continue;
+            if (trimmed != marker.TrimEnd() && !trimmed.StartsWith(marker, StringComparison.Ordinal)) continue;
             // A bare marker with no body ends the list with a paragraph break instead of adding
             // another empty item.
             return trimmed == marker.TrimEnd() ? "\n\n" : "\n" + indent + marker;

@@ -6,28 +6,28 @@ namespace ZalnoLin.EditorCore;
 public static class Snippets
 {
     /// <summary>
-    /// With no path, plain Html and Markdown modes always yield an empty palette, since both file
-    /// checks reject null.
+    /// With no path, Html and Markdown always get their merged palettes, since both file checks
+    /// reject null.
     /// </summary>
     public static IReadOnlyList<Snippet> For(Interop.RenderMode mode) => For(mode, null);
 
     /// <summary>
-    /// Combined modes get their merged lists. Plain Html or Markdown gets a palette only when the
-    /// path names a .robokeys or shell file; every other case gets an empty array, never null. The
-    /// RoboKeys arm runs first, but no path passes both tests, because ".robokeys" is in neither
-    /// shell set.
+    /// Html or Markdown gets the RoboKeys or Shell palette when the path names a .robokeys or
+    /// shell file, and otherwise its merged list (HtmlWithSvg, MarkdownWithMermaid); every mode
+    /// without a palette gets an empty array, never null. The RoboKeys arm runs first, but no path
+    /// passes both tests, because ".robokeys" is in neither shell set.
     /// </summary>
     public static IReadOnlyList<Snippet> For(Interop.RenderMode mode, string? filePath)
         => mode switch
         {
-            Interop.RenderMode.HtmlWithSvg => HtmlWithSvg,
-            Interop.RenderMode.Svg => Svg,
-            Interop.RenderMode.MarkdownWithMermaid => MarkdownWithMermaid,
-            Interop.RenderMode.Mermaid => Mermaid,
             Interop.RenderMode.Html or Interop.RenderMode.Markdown
                 when IsRoboKeysFile(filePath) => RoboKeys,
             Interop.RenderMode.Html or Interop.RenderMode.Markdown
                 when IsShellFile(filePath) => Shell,
+            Interop.RenderMode.Html => HtmlWithSvg,
+            Interop.RenderMode.Svg => Svg,
+            Interop.RenderMode.Markdown => MarkdownWithMermaid,
+            Interop.RenderMode.Mermaid => Mermaid,
             _ => Array.Empty<Snippet>(),
         };
 
@@ -148,8 +148,8 @@ public static class Snippets
     ];
 
     /// <summary>
-    /// This list reaches a caller only through HtmlWithSvg, because For returns no palette for
-    /// plain Html unless the file is a .robokeys or shell file.
+    /// This list reaches a caller only through HtmlWithSvg, which For returns for Html unless the
+    /// file is a .robokeys or shell file.
     /// </summary>
     public static readonly IReadOnlyList<Snippet> Html =
     [
