@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         OutlineCountText.Text = result.Error is not null ? "" : nodes.Count == 1 ? "1 heading" : $"{nodes.Count} headings";
         OutlineEmptyText.Text = result.Error is not null
             ? "The outline is unavailable: " + result.Error
-            : activeRenderedMode == RenderMode.Gemtext ? "No title or headings." : "No headings.";
+            : "No headings.";
         // Only shown when there are no nodes, which an error always gives.
         OutlineEmptyText.Visibility = nodes.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
         UpdateOutlineCurrent();
@@ -187,14 +187,6 @@ public partial class MainWindow : Window
             // page.
             var renderCaret = EditorOffsetToRenderOffset(reveal.Location);
             await ExecutePreviewScriptAsync(RenderedFindScripts.RevealSourceOffset(renderCaret));
-        }
-        else if (activeRenderedMode == RenderMode.Gemtext)
-        {
-            // A heading with no ordinal, the Gemtext title, scrolls to the top of the page.
-            var script = reveal.HeadingOrdinal is int headingOrdinal
-                ? RenderedFindScripts.RevealHeadingOrdinal(headingOrdinal)
-                : "window.scrollTo(0, 0); true;";
-            await ExecutePreviewScriptAsync(script);
         }
     }
 

@@ -474,7 +474,7 @@ public partial class MainWindow : Window
             else
             {
                 fullText = await File.ReadAllTextAsync(fullPath);
-                mode = RenderMode.Plain;
+                mode = RenderMode.Auto;
                 isDirty = false;
             }
 
@@ -581,13 +581,13 @@ public partial class MainWindow : Window
         {
             WordConversionKind.Html => (RenderMode.Html, stem + ".html"),
             WordConversionKind.Markdown => (RenderMode.Markdown, stem + ".md"),
-            _ => (RenderMode.Text, stem + " properties.txt"),
+            _ => (RenderMode.Plain, stem + " properties.txt"),
         };
         EditorTabDocument document;
         // The properties output is kept as plain text with no data-URI tokenization and opens
         // clean. The HTML and Markdown conversions open dirty and untitled, so they are saved
         // under the name chosen.
-        if (kind == WordConversionKind.Properties)
+        if (kind == WordConversionKind.Metadata)
         {
             document = CreateDocument(text, null, mode, isDirty: false, untitledName: name);
         }
@@ -645,7 +645,7 @@ public partial class MainWindow : Window
             isEmptyUntitled);
         // When the policy says closing this tab closes the window, the session is cleared and the
         // close is allowed without further prompting.
-        if (closeDisposition == DocumentCloseDisposition.CloseWindow)
+        if (closeDisposition == DocumentCloseDisposition.ExitApplication)
         {
             activeDocument = null;
             sessionClearedByLastClose = true;
@@ -662,7 +662,7 @@ public partial class MainWindow : Window
                 MessageBoxButton.YesNoCancel, MessageBoxImage.Warning, MessageBoxResult.Yes);
             if (result == MessageBoxResult.Cancel) return false;
             // A failed or cancelled save keeps the tab open.
-            if (result == MessageBoxResult.Yes && !await SaveFileAsync(document))
+            if (result == MessageBoxResult.Yes && !await SaveFileAsync(document, false))
                 return false;
         }
 
@@ -675,7 +675,7 @@ public partial class MainWindow : Window
         documentMruOrder.Remove(document.Id);
         mruCycle?.Remove(document);
 
-        if (closeDisposition == DocumentCloseDisposition.ReplaceWithUntitled)
+        if (closeDisposition == DocumentCloseDisposition.ReplaceWithBlank)
         {
             var untitled = CreateDocument(string.Empty);
             documents.Add(untitled);

@@ -91,7 +91,7 @@ public partial class MainWindow
         FindInFilesHiddenCheck.IsChecked = findInFilesFilters.IncludeHidden;
         FindInFilesTypePicker.SelectedIndex = (int)findInFilesFilters.TypeFilter;
         FindInFilesTypesBox.Text = findInFilesFilters.TypePatterns;
-        FindInFilesTypesBox.Visibility = findInFilesFilters.TypeFilter == FindInFilesTypeFilter.Custom
+        FindInFilesTypesBox.Visibility = findInFilesFilters.TypeFilter == FindInFilesTypeFilter.Patterns
             ? Visibility.Visible : Visibility.Collapsed;
         FindInFilesExcludeBox.Text = findInFilesFilters.ExcludePatterns;
         // Accent-insensitive matching is unavailable with regular expressions, so the box is
@@ -108,9 +108,9 @@ public partial class MainWindow
             IncludeHidden = FindInFilesHiddenCheck.IsChecked == true,
             TypeFilter = FindInFilesTypePicker.SelectedIndex switch
             {
-                1 => FindInFilesTypeFilter.Text,
-                2 => FindInFilesTypeFilter.Custom,
-                _ => FindInFilesTypeFilter.AnyFile,
+                1 => FindInFilesTypeFilter.AllFiles,
+                2 => FindInFilesTypeFilter.Patterns,
+                _ => FindInFilesTypeFilter.SupportedText,
             },
             TypePatterns = FindInFilesTypesBox.Text,
             ExcludePatterns = FindInFilesExcludeBox.Text
@@ -293,7 +293,7 @@ public partial class MainWindow
     void FindInFilesTypePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (!IsLoaded) return;
-        // Index 2 is Custom in ReadFindInFilesFilters, the only type filter using patterns.
+        // Index 2 is Patterns in ReadFindInFilesFilters, the only type filter using patterns.
         FindInFilesTypesBox.Visibility = FindInFilesTypePicker.SelectedIndex == 2
             ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -351,7 +351,7 @@ public partial class MainWindow
                 StatusText.Text = "That tab has been closed.";
                 return;
             }
-            SwitchToDocument(document, updateRecent: true);
+            SwitchToDocument(document, refresh: true);
         }
         else
         {
@@ -361,7 +361,7 @@ public partial class MainWindow
                 StatusText.Text = "File not found: " + path;
                 return;
             }
-            document = await AddFileDocumentAsync(path, updateRecent: true, showWebDialog: false);
+            document = await AddFileDocumentAsync(path, select: true);
             if (document is null) return;   // The open was cancelled.
         }
         RevealSourcePane();

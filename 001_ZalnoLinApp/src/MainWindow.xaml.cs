@@ -450,7 +450,7 @@ public partial class MainWindow
             if (RenderTreeActive) OutlineTree.Focus();
             else PreviewWebView.Focus();
         }
-        else if (visibility == ZalnoLin.EditorCore.PaneVisibility.EditorOnly)
+        else if (visibility == ZalnoLin.EditorCore.PaneVisibility.SourceOnly)
         {
             Editor.Focus();
         }
@@ -465,7 +465,7 @@ public partial class MainWindow
             ?? ZalnoLin.EditorCore.PaneVisibility.Both;
         var both = visibility == ZalnoLin.EditorCore.PaneVisibility.Both;
         var sourceShown = visibility != ZalnoLin.EditorCore.PaneVisibility.RenderOnly;
-        var renderShown = visibility != ZalnoLin.EditorCore.PaneVisibility.EditorOnly;
+        var renderShown = visibility != ZalnoLin.EditorCore.PaneVisibility.SourceOnly;
 
         // Ask first, while the column still reports a real width: once it is
         // collapsed the desired pixel count is no longer recoverable, and
@@ -704,8 +704,7 @@ public partial class MainWindow
         RenderMode.Mermaid => ".mmd",
         RenderMode.Svg => ".svg",
         RenderMode.Html => ".html",
-        RenderMode.Email => ".eml",
-        RenderMode.Rss => ".rss",
+        RenderMode.Eml => ".eml",
         RenderMode.Php => ".php",
         _ => ".txt"
     };
