@@ -9,13 +9,12 @@ namespace ZalnoLin.App;
 /// <summary>
 /// Places the controls that MainWindow.4 creates: toolbar, tab strip, the source and render panes
 /// side by side, the help and settings overlays and the status bar, with the item templates of the
-/// tab strip, the outline, the Find in Files tree and the match lists.
+/// tab strip, the outline, the Find in Files tree and the rendered page's match list.
 /// </summary>
 public partial class MainWindow
 {
     private void InitializeLayout()
     {
-        Title = "ZalnoLin for Windows";
         Width = 1280;
         Height = 800;
         AllowDrop = true;

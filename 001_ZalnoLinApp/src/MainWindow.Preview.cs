@@ -26,10 +26,6 @@ public partial class MainWindow
     // The stored page HTML is brought back in line with the page this long after a block render.
     private static readonly TimeSpan StoredHtmlResyncDelay = TimeSpan.FromSeconds(2);
 
-    // Whether the outline is shown in place of the page (the picker's Tree).
-    private bool renderTreeActive;
-    // Raised while the picker is set from code, so its handler does not take it for a choice.
-    private bool syncingRenderPaneModePicker;
     // Raised while the source selection is set from the page, so it is not sent back to the page.
     private bool syncingSelectionFromPage;
     // Each render takes the next number; a render that finds a later one started drops its page.
@@ -39,7 +35,7 @@ public partial class MainWindow
     private bool syncingRenderFindList;
 
     /// <summary>The render pane shows the outline of the headings instead of the page.</summary>
-    private bool RenderTreeActive => renderTreeActive;
+    private bool RenderTreeActive { get; set; }
 
     /// <summary>Starts the page's browser, its message handler and asset server, then registers the
     /// page scripts for the current modes. Without a browser runtime the pane stays empty.</summary>
@@ -129,13 +125,14 @@ public partial class MainWindow
         if (renderPaneMode == RenderPaneMode.Edit && mode != RenderMode.Markdown)
         {
             renderPaneMode = RenderPaneMode.View;
-            if (!renderTreeActive) SelectRenderPaneModeItem(0);
+            // Its handler finds the pane mode already View, so it changes nothing.
+            if (!RenderTreeActive) RenderPaneModePicker.SelectedIndex = 0;
         }
 
         // Read after the pane mode is settled: Edit links assets, View embeds them.
         var renderSource = mode == RenderMode.Ascii ? text : CurrentExpansion().Expansion.Text;
         var revision = editorTextRevision;
-        if (renderTreeActive && (force || text != renderedPaneSource))
+        if (RenderTreeActive && (force || text != renderedPaneSource))
             ApplyOutline(ComputeOutline(text, mode));
         renderedPaneSource = text;
         if (!force && renderSource == lastRequestedRenderSource) return;
@@ -279,7 +276,7 @@ public partial class MainWindow
     /// <summary>Opens the page at the heading last picked in Tree; false when there is none.</summary>
     private async Task<bool> RevealPendingOutlineHeadingAsync()
     {
-        if (renderTreeActive || pendingOutlineReveal is not { } reveal) return false;
+        if (RenderTreeActive || pendingOutlineReveal is not { } reveal) return false;
         pendingOutlineReveal = null;
         if (reveal.DocumentId != activeDocument?.Id) return false;
         await RevealOutlineHeadingInRenderPaneAsync(reveal);
@@ -303,14 +300,14 @@ public partial class MainWindow
     // View, Edit and Tree
     private async void RenderPaneModePicker_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (syncingRenderPaneModePicker || RenderPaneModePicker.SelectedItem is not ComboBoxItem item) return;
-        var wasTree = renderTreeActive;
-        renderTreeActive = item.Content is "Tree";
-        var treeVisibility = renderTreeActive ? Visibility.Visible : Visibility.Collapsed;
+        if (RenderPaneModePicker.SelectedItem is not ComboBoxItem item) return;
+        var wasTree = RenderTreeActive;
+        RenderTreeActive = item.Content is "Tree";
+        var treeVisibility = RenderTreeActive ? Visibility.Visible : Visibility.Collapsed;
         TreeControls.Visibility = treeVisibility;
         OutlinePanel.Visibility = treeVisibility;
         UpdatePreviewWebViewVisibility();
-        if (renderTreeActive)
+        if (RenderTreeActive)
         {
             // The hidden page cannot hold the keyboard.
             RenderPane_FocusChanged(false);
@@ -334,13 +331,6 @@ public partial class MainWindow
         }
     }
 
-    private void SelectRenderPaneModeItem(int index)
-    {
-        syncingRenderPaneModePicker = true;
-        RenderPaneModePicker.SelectedIndex = index;
-        syncingRenderPaneModePicker = false;
-    }
-
     private void ExpandAllButton_Click(object sender, RoutedEventArgs e) => SetOutlineExpanded(true);
 
     private void CollapseAllButton_Click(object sender, RoutedEventArgs e) => SetOutlineExpanded(false);
@@ -360,6 +350,7 @@ public partial class MainWindow
     // The source selection shown in the page
     private void Editor_SelectionChanged(object? sender, EventArgs e)
     {
+        UpdateEditorStatus();
         UpdateOutlineCurrent();
         if (renderPaneHasFocus) externalCaretRenderer?.SetCaret(Editor.CaretOffset);
         // While the page has the keyboard its own caret leads.
@@ -373,7 +364,7 @@ public partial class MainWindow
     private async Task ApplyEditorSelectionToRenderPaneAsync()
     {
         if (!previewReady || PreviewWebView.CoreWebView2 is null || activeDocument is null
-            || renderTreeActive || renderPaneHasFocus) return;
+            || RenderTreeActive || renderPaneHasFocus) return;
         // A page rendered from other text is brought up to date by the render on its way, which
         // shows the selection when it lands.
         if (!RenderDomMatchesSource()) return;
@@ -519,8 +510,7 @@ public partial class MainWindow
         syncingSelectionFromPage = true;
         try
         {
-            Editor.Select(start, length);
-            Editor.ScrollToLine(Editor.Document.GetLineByOffset(start).LineNumber);
+            SelectInEditor(start, length);
         }
         finally
         {
@@ -569,7 +559,6 @@ public partial class MainWindow
             "indent" => RenderEditKind.Indent,
             "outdent" => RenderEditKind.Outdent,
             "appendTableRow" => RenderEditKind.AppendTableRow,
-            "focusSource" => RenderEditKind.FocusSource,
             _ => null
         };
         if (kind is null || MessageOffset(message, "blockStart") is not int blockStart) return null;
@@ -610,12 +599,6 @@ public partial class MainWindow
     {
         if (!RenderPaneEditingActive || activeDocument is null) return;
         NoteRenderPaneInteraction();
-        if (edit.Kind == RenderEditKind.FocusSource)
-        {
-            RevealSourcePane();
-            Editor.Focus();
-            return;
-        }
         if (edit.Kind == RenderEditKind.AppendTableRow)
         {
             // The message carries the table's start and its length.
@@ -781,7 +764,6 @@ public partial class MainWindow
 
         caret = Math.Clamp(caret, 0, Editor.Document.TextLength);
         Editor.Select(caret, 0);
-        Editor.CaretOffset = caret;
         externalCaretRenderer?.SetCaret(caret);
         if (!keepsRun || edit.Kind is not (RenderEditKind.Insert or RenderEditKind.DeleteBackward or RenderEditKind.DeleteForward))
         {
@@ -859,9 +841,7 @@ public partial class MainWindow
             source.Substring(lastLine.Start, lastLine.Length)));
         var row = "\n|" + string.Concat(Enumerable.Repeat("  |", columns));
         Editor.Document.Insert(tableEnd, row);
-        var caret = tableEnd + 3;
-        Editor.Select(caret, 0);
-        Editor.CaretOffset = caret;
+        Editor.Select(tableEnd + 3, 0);
     }
 
     /// <summary>Ends any typing run and renders the page again from the source, with the page's caret
@@ -1114,9 +1094,6 @@ public partial class MainWindow
         AsciiAlphaBox.Text = defaults.AlphaRatio.ToString(CultureInfo.InvariantCulture);
         AsciiUtf8Check.IsChecked = defaults.Utf8;
         AsciiUtf16Check.IsChecked = defaults.Utf16;
-        AsciiIgnoreBox.Text = defaults.Ignore;
-        AsciiSuppressBox.Text = defaults.Suppress;
-        AsciiSearchBox.Text = defaults.Search;
     }
 
     /// <summary>The panel's options; a box that holds no number gives the default.</summary>

@@ -183,11 +183,6 @@ public partial class MainWindow
     {
         if (activeDocument is not { } document) return;
         var toMarkdown = conversion == MarkupConversion.HtmlToMarkdown;
-        if (EditorSourceMode() != (toMarkdown ? RenderMode.Html : RenderMode.Markdown))
-        {
-            StatusText.Text = toMarkdown ? "Only an HTML document converts to Markdown." : "Only a Markdown document converts to HTML.";
-            return;
-        }
         // The engine converts the data URIs themselves; the result is tokenized for its own tab.
         var source = document.DetokenizedText().Text;
         var baseName = BaseNameOf(document);
@@ -245,7 +240,8 @@ public partial class MainWindow
         if (activeDocument is not { } document || Editor.SelectionLength == 0
             || EditorSourceMode() is not (RenderMode.Markdown or RenderMode.Html)) return null;
         var source = MermaidExport.SourceFromExactBlock(Editor.SelectedText);
-        return source is null
+        // Bare source here is part of a fence or element, not a diagram of its own on the page.
+        return source is null || source == Editor.SelectedText.Trim()
             ? null : new ValidatedMermaidSelection(document.Id, Editor.SelectionStart, Editor.SelectionLength, source);
     }
 
@@ -325,12 +321,14 @@ public partial class MainWindow
         var dialog = new DocumentPropertiesDialog(DocumentMetadataCodec.Read(text, format), document.Title) { Owner = this };
         if (dialog.ShowDialog() != true) return;
         var updated = DocumentMetadataCodec.Write(dialog.Metadata, text, format);
-        if (updated == text)
+        // Only the span that differs is replaced, so the caret, the undo step and the untouched
+        // text stay where they are.
+        if (SelectiveRender.ChangedRange(text, updated) is not { } change)
         {
             StatusText.Text = "The document properties are unchanged.";
             return;
         }
-        ReplaceChangedText(updated);
+        Editor.Document.Replace(change.Start, change.Length, updated.Substring(change.Start, change.NewLength));
         StatusText.Text = "Updated the document properties.";
     }
 
@@ -357,22 +355,6 @@ public partial class MainWindow
         Editor.Document.Insert(insertion.Offset, resolved.Text);
         Editor.Select(insertion.Offset + resolved.CursorOffset, 0);
         Editor.Focus();
-    }
-
-    /// <summary>
-    /// Replaces the editor's text with <paramref name="updated"/> as one edit over only the span
-    /// that differs, so the caret, the undo step and the untouched text stay where they are.
-    /// </summary>
-    private void ReplaceChangedText(string updated)
-    {
-        var current = Editor.Document.Text;
-        var limit = Math.Min(current.Length, updated.Length);
-        var prefix = 0;
-        while (prefix < limit && current[prefix] == updated[prefix]) prefix++;
-        var suffix = 0;
-        while (suffix < limit - prefix && current[^(suffix + 1)] == updated[^(suffix + 1)]) suffix++;
-        Editor.Document.Replace(prefix, current.Length - prefix - suffix,
-            updated.Substring(prefix, updated.Length - prefix - suffix));
     }
 
     // ---------------------------------------------------------------- Images
@@ -546,8 +528,8 @@ public partial class MainWindow
     private void CopySpecialMultiVariantMenuItem_Click(object sender, RoutedEventArgs e) => CopySpecial(multiVariant: true);
 
     /// <summary>
-    /// Copies the selection, or the whole document when nothing is selected, as HTML alone (what
-    /// OneNote takes) or as HTML with the source as plain text. The choice is remembered.
+    /// Copies the selection, or the whole document when nothing is selected, as HTML alone or as
+    /// HTML with the source as plain text. The choice is remembered.
     /// </summary>
     private void CopySpecial(bool multiVariant)
     {
