@@ -162,13 +162,10 @@ EXPORT void *brarinix_engine_convert_markup(const uint8_t *in, intptr_t n, int32
 {
   buf b = {0};
   if (conversion == 0) html_to_markdown(&b, S(in), (size_t)n);
-  else if (conversion == 1) {
+  else {
     page_open(&b, 0, NULL, 0);
     md_render(&b, S(in), (size_t)n, 0, 0, 1, NULL);
     page_close(&b);
-  } else {
-    free(b.p);
-    return fail("Unknown markup conversion.");
   }
   return ok(b);
 }
@@ -197,7 +194,6 @@ static void html_outline(void *c, const char *s, int level, size_t lt, size_t gt
 /* Markdown headings come from the block rendering, so they match its data-src spans. */
 EXPORT void *brarinix_engine_document_outline(const uint8_t *in, intptr_t n, int32_t format)
 {
-  if (format != 0 && format != 1) return fail("An outline needs HTML or Markdown.");
   buf b = {0}, page = {0};
   octx o = {&b, 0};
   bputc(&b, '[');

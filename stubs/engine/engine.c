@@ -450,7 +450,6 @@ static result *render(const char *s, size_t n, int mode, int theme)
 {
   if (mode == AUTO) mode = detect(s, n);
   if (mode == ASCII) return fail("ASCII mode is rendered by the application, not the engine.");
-  if (mode < PLAIN || mode > YAML) return fail("Unknown render mode.");
   buf b = {0};
   if (mode == HTML) render_html(&b, s, n, theme);
   else {
@@ -523,7 +522,6 @@ void md_escape(buf *b, const char *s, size_t n, int context, int atLineStart, lo
 
 EXPORT void *brarinix_engine_escape_markdown_content(const uint8_t *in, intptr_t n, int32_t context, int32_t atLineStart)
 {
-  if (context < 0 || context > 2) return fail("Unknown Markdown insertion context.");
   buf b = {0};
   md_escape(&b, S(in), (size_t)n, context, atLineStart != 0, NULL);
   return ok(b);

@@ -330,7 +330,7 @@ static int zip_entry(const unsigned char *z, size_t n, const char *name, buf *ou
 
 EXPORT int32_t brarinix_engine_is_word_package(const uint8_t *in, intptr_t n)
 {
-  return in && zip_entry(in, (size_t)n, "word/document.xml", NULL);
+  return zip_entry(in, (size_t)n, "word/document.xml", NULL);
 }
 
 /* the decoded text of <tag>..</tag> in xml, empty when absent */
@@ -353,8 +353,7 @@ static void xml_element(buf *b, const char *x, size_t n, const char *tag)
 EXPORT void *brarinix_engine_word_convert(const uint8_t *in, intptr_t n, int32_t kind, const uint8_t *json, intptr_t jn)
 {
   buf doc = {0}, core = {0}, out = {0};
-  if (kind < 0 || kind > 2) return fail("Unknown Word conversion.");
-  if (!in || !zip_entry(in, (size_t)n, "word/document.xml", &doc)) {
+  if (!zip_entry(in, (size_t)n, "word/document.xml", &doc)) {
     free(doc.p);
     return fail("The file is not a readable Word document.");
   }

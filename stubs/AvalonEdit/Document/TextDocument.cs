@@ -12,7 +12,6 @@ public sealed class TextDocument
     private string text = "";
     // Start offset of each line, built on first use after a change.
     private int[]? lineStarts;
-    private int updateDepth;
 
     /// <summary>An empty document.</summary>
     public TextDocument()
@@ -62,19 +61,6 @@ public sealed class TextDocument
 
     /// <summary>Removes <paramref name="length"/> units at <paramref name="offset"/>.</summary>
     public void Remove(int offset, int length) => Replace(offset, length, "");
-
-    /// <summary>Starts a group of changes that undo and redo as one step; calls may nest.</summary>
-    public void BeginUpdate()
-    {
-        if (updateDepth++ == 0) UndoStack.StartGroup();
-    }
-
-    /// <summary>Ends the group started by the matching <see cref="BeginUpdate"/>.</summary>
-    public void EndUpdate()
-    {
-        if (updateDepth == 0) throw new InvalidOperationException("EndUpdate without BeginUpdate.");
-        if (--updateDepth == 0) UndoStack.EndGroup();
-    }
 
     /// <summary>The line holding <paramref name="offset"/> (0..<see cref="TextLength"/>).</summary>
     public DocumentLine GetLineByOffset(int offset)

@@ -4,16 +4,14 @@
 namespace ICSharpCode.AvalonEdit.Document;
 
 /// <summary>
-/// The changes made to one <see cref="TextDocument"/>, undone and redone in steps, with the point
+/// The changes made to one <see cref="TextDocument"/>, undone and redone one by one, with the point
 /// that matches the file as last loaded or saved.
 /// </summary>
 public sealed class UndoStack
 {
     private readonly TextDocument document;
-    // Each step is the list of changes it made, in order. Steps below position are done; those
-    // from position on were undone and can be redone.
-    private readonly List<List<DocumentChange>> steps = [];
-    private List<DocumentChange>? openGroup;
+    // Changes below position are done; those from position on were undone and can be redone.
+    private readonly List<DocumentChange> steps = [];
     private int position;
     // The position that matches the file; -1 when no reachable position does.
     private int originalPosition;
@@ -44,47 +42,25 @@ public sealed class UndoStack
     {
         if (position == 0) return false;
         position--;
-        var step = steps[position];
-        for (var i = step.Count - 1; i >= 0; i--)
-        {
-            var change = step[i];
-            document.Apply(new DocumentChange(change.Offset, change.InsertedText, change.RemovedText));
-        }
+        var change = steps[position];
+        document.Apply(new DocumentChange(change.Offset, change.InsertedText, change.RemovedText));
         return true;
     }
 
     internal bool Redo()
     {
         if (position == steps.Count) return false;
-        var step = steps[position];
         position++;
-        foreach (var change in step) document.Apply(change);
+        document.Apply(steps[position - 1]);
         return true;
     }
 
     internal void Push(DocumentChange change)
     {
-        if (openGroup != null && openGroup.Count > 0)
-        {
-            openGroup.Add(change);
-            return;
-        }
         // A new step drops the undone ones; a mark among them can no longer be reached.
         if (originalPosition > position) originalPosition = -1;
         steps.RemoveRange(position, steps.Count - position);
-        var step = new List<DocumentChange> { change };
-        steps.Add(step);
+        steps.Add(change);
         position++;
-        if (openGroup != null) openGroup = step;
-    }
-
-    internal void StartGroup()
-    {
-        openGroup = [];
-    }
-
-    internal void EndGroup()
-    {
-        openGroup = null;
     }
 }
