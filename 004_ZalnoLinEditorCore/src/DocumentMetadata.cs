@@ -45,22 +45,10 @@ public sealed record DocumentMetadata
     /// <summary>Authors split on commas, each trimmed, empty items dropped.</summary>
     public IReadOnlyList<string> AuthorList => SplitList(Author);
 
-    /// <summary>
-    /// Date read as yyyy-MM-dd first, then as any invariant date form; null when blank or
-    /// unreadable.
-    /// </summary>
-    public DateTime? ParsedDate
-    {
-        get
-        {
-            var date = (Date ?? "").Trim();
-            if (date.Length == 0) return null;
-            if (DateTime.TryParseExact(date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var iso))
-                return iso;
-            return DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : null;
-        }
-    }
+    /// <summary>Date read in any invariant form, yyyy-MM-dd among them; null when blank or unreadable.</summary>
+    public DateTime? ParsedDate =>
+        DateTime.TryParse(Date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : null;
 
-    private static IReadOnlyList<string> SplitList(string? value) =>
-        (value ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+    private static IReadOnlyList<string> SplitList(string value) =>
+        value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 }

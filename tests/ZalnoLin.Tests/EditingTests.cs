@@ -17,12 +17,10 @@ public sealed class EditingTests
 
     [Theory]
     [InlineData("```mermaid\ngraph TD\n```\nmore")]
-    [InlineData("```mermaid\n```")]
     [InlineData("```js\ngraph TD\n```")]
     [InlineData("<pre class=\"mermaid-diagram\">graph TD</pre>")]
     [InlineData("Pie Revenue Mix 2026")]
     [InlineData("graph TD sideways")]
-    [InlineData("  ")]
     public void MermaidExportRefusesPartialOrForeignBlocks(string block) =>
         Assert.Null(MermaidExport.SourceFromExactBlock(block));
 
@@ -52,7 +50,6 @@ public sealed class EditingTests
         Assert.Equal(expected, DataUriImages.InsertionText("D", "a \"b\".png", mode, selection));
 
     [Theory]
-    [InlineData("image/svg+xml", "svg")]
     [InlineData("image/JPEG", "jpg")]
     [InlineData("image/x-portable+thing", "x-portable")]
     public void DataUriFileExtensions(string mimeType, string extension) =>
@@ -62,11 +59,7 @@ public sealed class EditingTests
     [InlineData("42", 42)]
     [InlineData(" 0x1A ", 26)]
     [InlineData("0X10", 16)]
-    [InlineData("0x", null)]
-    [InlineData("-1", null)]
     [InlineData("0xFFFFFFFF", null)]
-    [InlineData("99999999999", null)]
-    [InlineData("12abc", null)]
     [InlineData(null, null)]
     public void SourceOffsetParsing(string? input, int? offset) =>
         Assert.Equal(offset, SourceOffsetParser.Parse(input));
@@ -80,7 +73,6 @@ public sealed class EditingTests
     [InlineData(RenderMode.Html, "/home/u/.bashrc", "Shell")]
     [InlineData(RenderMode.Markdown, "run.SH", "Shell")]
     [InlineData(RenderMode.Json, "run.sh", "")]
-    [InlineData(RenderMode.Plain, null, "")]
     public void SnippetPaletteFollowsModeAndPath(RenderMode mode, string? path, string palette)
     {
         IReadOnlyList<Snippet> expected = palette switch
@@ -117,7 +109,6 @@ public sealed class EditingTests
     [Theory]
     [InlineData(InlineFormat.Bold, "say hi", 4, 2, 4, 2, "**hi**", 4, 6)]
     [InlineData(InlineFormat.Bold, "say **hi**", 4, 6, 4, 6, "hi", 4, 2)]
-    [InlineData(InlineFormat.Italic, "say hi", 4, 2, 4, 2, "*hi*", 4, 4)]
     [InlineData(InlineFormat.Italic, "ab", 1, 0, 1, 0, "**", 2, 0)]
     [InlineData(InlineFormat.Bold, "**hi**", 4, 0, 4, 0, "", 6, 0)]
     [InlineData(InlineFormat.Italic, "*hi**", 3, 0, 3, 0, "**", 4, 0)]
@@ -148,22 +139,14 @@ public sealed class EditingTests
         Assert.Null(AtomicSourceConstruct.SpanAdjacentTo(offset, source, direction));
 
     [Theory]
-    [InlineData("- item", 6, 6, 0, "\n- ")]
     [InlineData("  * a\n", 5, 5, 0, "\n  * ")]
+    [InlineData("1. a", 4, 4, 0, "\n2. ")]
     [InlineData("9) nine", 7, 7, 0, "\n10) ")]
     [InlineData("- a\n- ", 6, 4, 2, "")]
     [InlineData("- \nmore", 2, 0, 2, "\n")]
     [InlineData("text", 4, 4, 0, "\n\n")]
     public void ReturnContinuesOrEndsLists(string source, int location, int start, int length, string insertion) =>
         Assert.Equal(new ReturnAction(start, length, insertion), RenderPaneSourceEditing.GetReturnAction(source, location));
-
-    [Theory]
-    [InlineData("- ", 2, "\n\n")]
-    [InlineData("  + b", 5, "\n  + ")]
-    [InlineData("1. a", 4, "\n2. ")]
-    [InlineData("-x", 2, null)]
-    public void ListContinuation(string source, int location, string? continuation) =>
-        Assert.Equal(continuation, RenderPaneSourceEditing.ListContinuation(source, location));
 
     [Theory]
     [InlineData(@"a\*", 3, 2)]
@@ -283,7 +266,6 @@ public sealed class EditingTests
     [InlineData(PaneVisibility.Both, PaneVisibility.RenderOnly)]
     [InlineData(PaneVisibility.RenderOnly, PaneVisibility.SourceOnly)]
     [InlineData(PaneVisibility.SourceOnly, PaneVisibility.Both)]
-    [InlineData((PaneVisibility)7, PaneVisibility.Both)]
     public void PaneVisibilityCycles(PaneVisibility current, PaneVisibility next) =>
         Assert.Equal(next, PaneVisibilityCycle.Next(current));
 

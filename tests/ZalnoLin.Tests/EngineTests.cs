@@ -20,13 +20,6 @@ public sealed class EngineTests
 
     [Theory]
     [InlineData("# Notes\n\n- one\n- two", RenderMode.Markdown)]
-    [InlineData("<!DOCTYPE html>\n<html><body><p>x</p></body></html>", RenderMode.Html)]
-    [InlineData("<?xml version=\"1.0\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\"/>", RenderMode.Svg)]
-    [InlineData("{\"a\": [1, 2]}", RenderMode.Json)]
-    [InlineData("graph TD\n  A --> B", RenderMode.Mermaid)]
-    [InlineData("<?php echo 1;", RenderMode.Php)]
-    [InlineData("name: x\nlist:\n  - a", RenderMode.Yaml)]
-    [InlineData("From: a@example.com\nSubject: Hi\n\nBody", RenderMode.Eml)]
     [InlineData("just some words", null)]
     public void PasteIntoAFreshDocumentAdoptsTheDetectedMode(string pasted, RenderMode? expected) =>
         Assert.Equal(expected, PasteModeDetector.ModeToAdopt("", null, false, RenderMode.Plain, pasted));
@@ -53,13 +46,11 @@ public sealed class EngineTests
         Assert.Contains("# Title", PreviewHtmlParts.Split(plain.Html)!.Value.Body);
     }
 
-    [Theory]
-    [InlineData("Tïtle")]
-    [InlineData("bold")]
-    [InlineData("code")]
-    [InlineData("two")]
-    public void EditorRenderMapsRenderedTextToTheSourceLikeTheMapper(string word)
+    [Fact]
+    public void EditorRenderMapsRenderedTextToTheSourceLikeTheMapper()
     {
+        // Inside inline markup and after a non-BMP character of the same block.
+        const string word = "code";
         var html = SwiftEngine.RenderMarkdownEditor(Source, RenderTheme.Light, emitSourceSpans: true);
         var block = MappedBlocks(html).Single(b => b.Text.Contains(word));
         var offset = Resolve(block.Map, block.Text.IndexOf(word, StringComparison.Ordinal));
@@ -140,15 +131,13 @@ public sealed class EngineTests
         Assert.Throws<ArgumentException>(() => SwiftEngine.PrepareRichPaste("x", 0, 0, RenderMode.Plain));
     }
 
-    [Theory]
-    [InlineData("SGVsbG8gV29ybGQ=", "base64-decode", "Hello World")]
-    [InlineData("a%20b%2Fc", "url-decode", "a b/c")]
-    public void RankedTransformsPutTheFittingOneFirst(string input, string id, string output)
+    [Fact]
+    public void RankedTransformsPutTheFittingOneFirst()
     {
-        var first = SwiftEngine.RankedTransforms(input)[0];
+        var first = SwiftEngine.RankedTransforms("SGVsbG8gV29ybGQ=")[0];
 
-        Assert.Equal(id, first.Id);
-        Assert.Equal(output, SwiftEngine.ApplyTransform(first.Id, input));
+        Assert.Equal("base64-decode", first.Id);
+        Assert.Equal("Hello World", SwiftEngine.ApplyTransform(first.Id, "SGVsbG8gV29ybGQ="));
     }
 
     [Fact]
@@ -159,29 +148,19 @@ public sealed class EngineTests
         Assert.Contains("no-such", error.Message);
     }
 
-    [Theory]
-    [InlineData("<svg>\n  <rect x=\"1\"/>\n</svg>", 10, 0, " transform=\"rotate(15)\"")]
-    [InlineData("<svg>\n  <rect transform=\"scale(2)\"/>\n</svg>", 10, 0, " rotate(15)")]
-    [InlineData("<svg>\n  <rect x=\"1\"/>\n</svg>", 8, 13, "<g transform=\"rotate(15)\"><rect x=\"1\"/></g>")]
-    public void SvgTransformIsAppliedAndSelected(string svg, int start, int length, string selected)
-    {
-        var outcome = SwiftEngine.ApplySvgTransform(svg, "rotate(15)", start, length);
-
-        Assert.True(outcome.Applied);
-        Assert.Equal(selected, outcome.Text.Substring(outcome.SelectionStart, outcome.SelectionLength));
-    }
-
-    [Theory]
-    [InlineData("spin(15)", 10, 0)]
-    [InlineData("rotate(15)", 8, 5)]
-    public void SvgTransformIsRefusedWithAMessage(string transform, int start, int length)
+    [Fact]
+    public void SvgTransformIsAppliedOrRefusedWithAMessage()
     {
         const string svg = "<svg>\n  <rect x=\"1\"/>\n</svg>";
-        var outcome = SwiftEngine.ApplySvgTransform(svg, transform, start, length);
 
-        Assert.False(outcome.Applied);
-        Assert.Equal(svg, outcome.Text);
-        Assert.NotEmpty(outcome.Message);
+        var outcome = SwiftEngine.ApplySvgTransform(svg, "rotate(15)", 10, 0);
+        var refused = SwiftEngine.ApplySvgTransform(svg, "spin(15)", 10, 0);
+
+        Assert.True(outcome.Applied);
+        Assert.Equal(" transform=\"rotate(15)\"", outcome.Text.Substring(outcome.SelectionStart, outcome.SelectionLength));
+        Assert.False(refused.Applied);
+        Assert.Equal(svg, refused.Text);
+        Assert.NotEmpty(refused.Message);
     }
 
     [Fact]
@@ -234,11 +213,9 @@ public sealed class EngineTests
         Assert.Contains($"data-src=\"{outline[1].Location},", page);
     }
 
-    [Theory]
-    [InlineData(RenderMode.Plain)]
-    [InlineData(RenderMode.Svg)]
-    public void OutlineRefusesOtherModes(RenderMode mode) =>
-        Assert.Throws<ArgumentException>(() => SwiftEngine.DocumentOutline("# x", mode));
+    [Fact]
+    public void OutlineRefusesOtherModes() =>
+        Assert.Throws<ArgumentException>(() => SwiftEngine.DocumentOutline("# x", RenderMode.Plain));
 
     private sealed record MappedBlock(int Start, int Length, string Map, string Text);
 

@@ -98,11 +98,14 @@ public sealed class FindTests : IDisposable
     [Fact]
     public void EmptyQueryFinishesAtOnce()
     {
+        Write("a.md", "needle");
+
         var (results, last) = Run(new FindInFilesRequest(
             new TextSearchOptions(""), FindInFilesScope.Folder, new FindInFilesFilters(), root, []));
 
         Assert.Empty(results);
         Assert.True(last.Finished);
+        Assert.Equal(0, last.FilesSearched);
     }
 
     [Theory]
@@ -167,19 +170,13 @@ public sealed class FindTests : IDisposable
     }
 
     [Theory]
-    [InlineData("cafe", false, false, "café cafe", 2)]
-    [InlineData("cafe", true, false, "café cafe", 1)]
-    [InlineData("Cafe", false, true, "café cafe", 0)]
-    [InlineData("cat", false, false, "cat concat", 2)]
-    public void LiteralSearchRules(string query, bool matchAccents, bool matchCase, string text, int count) =>
-        Assert.Equal(count, TextSearch.FindAll(text, new TextSearchOptions(query, MatchCase: matchCase, MatchAccents: matchAccents)).Matches.Count);
-
-    [Fact]
-    public void WholeWordAndOverlapRules()
-    {
-        Assert.Single(TextSearch.FindAll("cat concat", new TextSearchOptions("cat", WholeWord: true, MatchAccents: true)).Matches);
-        Assert.Equal(2, TextSearch.FindAll("aaaa", new TextSearchOptions("aa", MatchAccents: true)).Matches.Count);
-    }
+    [InlineData("cafe", false, false, false, "café cafe", 2)]
+    [InlineData("cafe", true, false, false, "café cafe", 1)]
+    [InlineData("Cafe", false, true, false, "café cafe", 0)]
+    [InlineData("cat", true, false, true, "cat concat", 1)]
+    [InlineData("aa", true, false, false, "aaaa", 2)]
+    public void LiteralSearchRules(string query, bool matchAccents, bool matchCase, bool wholeWord, string text, int count) =>
+        Assert.Equal(count, TextSearch.FindAll(text, new TextSearchOptions(query, MatchCase: matchCase, WholeWord: wholeWord, MatchAccents: matchAccents)).Matches.Count);
 
     [Fact]
     public void InvalidRegexIsAnErrorNotAnException()

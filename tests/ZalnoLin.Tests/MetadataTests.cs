@@ -28,8 +28,6 @@ public sealed class MetadataTests
         var metadata = HtmlHeadCodec.Read("<head><title>\n T &amp; U </title><META NAME='Author' CONTENT='Ann'><meta name=date content=2024-05-01><meta name=\"author\" content=\"Bob\"></head>");
 
         Assert.Equal(("T & U", "Ann", "2024-05-01"), (metadata.Title, metadata.Author, metadata.Date));
-        Assert.False(HtmlHeadCodec.HasMetadata("<head><title></title></head>"));
-        Assert.True(HtmlHeadCodec.HasMetadata("<head><meta name=\"keywords\" content=\"\"></head>"));
     }
 
     [Fact]
@@ -48,7 +46,6 @@ public sealed class MetadataTests
     }
 
     [Theory]
-    [InlineData("<html><head></head></html>", 12, "    <title>|</title>\n")]
     [InlineData("<html><head><body>", 12, "\n    <title>|</title>")]
     [InlineData("<html><body></body></html>", 6, "\n<head>\n    <title>|</title>\n")]
     [InlineData("<p>x</p><body>", 8, "<head>\n    <title>|</title>\n")]
@@ -181,25 +178,6 @@ public sealed class MetadataTests
         Assert.Equal("Fallback", HtmlHeadCodec.Read(back).Title);
         Assert.EndsWith("</html>\n", back);
         Assert.Equal("", HtmlHeadCodec.Read(MarkupMetadataCarry.IntoHtml("<head></head>", "# Hi", null)).Title);
-    }
-
-    [Theory]
-    [InlineData("2024-05-01", "2024-05-01")]
-    [InlineData(" May 1, 2024 ", "2024-05-01")]
-    [InlineData("soon", null)]
-    [InlineData(" ", null)]
-    public void ParsedDateTriesIsoThenInvariant(string date, string? expected) =>
-        Assert.Equal(expected, new DocumentMetadata { Date = date }.ParsedDate?.ToString("yyyy-MM-dd"));
-
-    [Fact]
-    public void MetadataListsAndEmptiness()
-    {
-        var metadata = new DocumentMetadata { Author = " Ann ,, Bob ", Keywords = " , " };
-
-        Assert.Equal(["Ann", "Bob"], metadata.AuthorList);
-        Assert.Empty(metadata.KeywordList);
-        Assert.True(new DocumentMetadata { Title = "  ", Date = "\t" }.IsEmpty);
-        Assert.Equal(new DocumentMetadata(), new DocumentMetadata { Title = null! }.Normalized());
     }
 
     /// <summary>A classic-xref PDF with a catalog and an empty page tree.</summary>

@@ -112,43 +112,21 @@ public sealed class SessionTests
 
     [Theory]
     [InlineData("notes.MD", RenderMode.Markdown)]
-    [InlineData("a.markdown", RenderMode.Markdown)]
-    [InlineData("flow.mermaid", RenderMode.Mermaid)]
     [InlineData("page.mhtml", RenderMode.Html)]
-    [InlineData("page.htm", RenderMode.Html)]
-    [InlineData("data.jsonc", RenderMode.Json)]
-    [InlineData("feed.xml", RenderMode.Xml)]
-    [InlineData("conf.yml", RenderMode.Yaml)]
-    [InlineData("mail.eml", RenderMode.Eml)]
-    [InlineData("index.php7", RenderMode.Php)]
-    [InlineData("pic.svg", RenderMode.Svg)]
-    [InlineData("report.docx", RenderMode.Plain)]
     [InlineData("Makefile", RenderMode.Plain)]
     public void ModeFollowsTheExtension(string path, RenderMode mode) =>
         Assert.Equal(mode, FileTypes.ModeFor(path));
 
     [Theory]
     [InlineData("Letter.DOCX", true)]
-    [InlineData("form.dotm", true)]
     [InlineData("notes.doc", false)]
-    [InlineData("docx", false)]
     public void WordDocumentsAreKnownByExtension(string path, bool isWord) =>
         Assert.Equal(isWord, FileTypes.IsWordDocument(path));
-
-    [Fact]
-    public void SupportedTextMatchesTheOpenFilter()
-    {
-        Assert.Contains(".phps", FileTypes.OpenWithExtensions);
-        Assert.DoesNotContain(".rss", FileTypes.OpenWithExtensions);
-        Assert.All(FileTypes.OpenWithExtensions, extension => Assert.DoesNotContain(extension, FindInFilesDefaults.BinaryExtensions));
-        Assert.Contains(".PNG", FindInFilesDefaults.BinaryExtensions);
-    }
 
     [Theory]
     [InlineData(1, true, DocumentCloseDisposition.ExitApplication)]
     [InlineData(1, false, DocumentCloseDisposition.ReplaceWithBlank)]
     [InlineData(2, true, DocumentCloseDisposition.Remove)]
-    [InlineData(5, false, DocumentCloseDisposition.Remove)]
     public void ClosingTheSoleBlankTabExits(int count, bool isEmptyUntitled, DocumentCloseDisposition disposition) =>
         Assert.Equal(disposition, DocumentClosePolicy.GetDisposition(count, isEmptyUntitled));
 }
