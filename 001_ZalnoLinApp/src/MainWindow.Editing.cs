@@ -93,8 +93,6 @@ public partial class MainWindow
         // Releasing Ctrl ends a most-recently-used tab cycle and records where it stopped.
         if (e.Key is Key.LeftCtrl or Key.RightCtrl && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
             CommitDocumentCycle();
-        // Keys that move the caret change no text, so the position is shown again here.
-        if (Editor.IsKeyboardFocusWithin) UpdateEditorStatus();
     }
 
     private void Window_DragOver(object sender, DragEventArgs e)

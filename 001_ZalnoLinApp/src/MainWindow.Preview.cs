@@ -43,6 +43,7 @@ public partial class MainWindow
     {
         // The source caret is mirrored into the page and the outline whatever the browser does.
         Editor.TextArea.SelectionChanged += Editor_SelectionChanged;
+        Editor.TextArea.Caret.PositionChanged += Editor_SelectionChanged;
         InitializeAsciiPanel();
         try
         {

@@ -30,6 +30,9 @@ public class TextEditor : Control
     private bool syncing;
     private bool wordWrap;
     private bool showLineNumbers;
+    // The selection and caret last reported, so each event is raised only for a real move.
+    private (int Start, int Length) reportedSelection;
+    private int reportedCaret;
 
     /// <summary>An editor showing a new empty document.</summary>
     public TextEditor()
@@ -65,7 +68,7 @@ public class TextEditor : Control
             textView.InvalidateVisual();
             // While the text box is brought in step its selection passes through in-between
             // states; the settled one is reported once afterwards.
-            if (!syncing) TextArea.OnSelectionChanged();
+            if (!syncing) ReportCaretAndSelection();
         };
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         root.ColumnDefinitions.Add(new ColumnDefinition());
@@ -98,7 +101,7 @@ public class TextEditor : Control
             textView.Document = document;
             SetBoxText(document.Text);
             OnTextChanged();
-            TextArea.OnSelectionChanged();
+            ReportCaretAndSelection();
         }
     }
 
@@ -280,7 +283,24 @@ public class TextEditor : Control
             syncing = false;
         }
         OnTextChanged();
-        TextArea.OnSelectionChanged();
+        ReportCaretAndSelection();
+    }
+
+    /// <summary>Raises SelectionChanged when the selected range changed, and the caret's
+    /// PositionChanged when the caret moved, since they were last reported.</summary>
+    private void ReportCaretAndSelection()
+    {
+        var selection = SelectionLength == 0 ? (0, 0) : (SelectionStart, SelectionLength);
+        if (selection != reportedSelection)
+        {
+            reportedSelection = selection;
+            TextArea.OnSelectionChanged();
+        }
+        if (CaretOffset != reportedCaret)
+        {
+            reportedCaret = CaretOffset;
+            TextArea.Caret.OnPositionChanged();
+        }
     }
 
     private void TextBox_PreviewKeyDown(object sender, KeyEventArgs e)

@@ -5,7 +5,7 @@ using ICSharpCode.AvalonEdit.Rendering;
 
 namespace ICSharpCode.AvalonEdit.Editing;
 
-/// <summary>The editing surface of a <see cref="TextEditor"/>: its view and its options.</summary>
+/// <summary>The editing surface of a <see cref="TextEditor"/>: its view, options and caret.</summary>
 public sealed class TextArea
 {
     internal TextArea(TextView textView, TextEditorOptions options)
@@ -20,8 +20,24 @@ public sealed class TextArea
     /// <summary>The display options of the editor.</summary>
     public TextEditorOptions Options { get; }
 
-    /// <summary>Raised when the selection or the caret moves.</summary>
+    /// <summary>The caret, which tells when it moves.</summary>
+    public Caret Caret { get; } = new();
+
+    /// <summary>Raised when the selected range changes.</summary>
     public event EventHandler? SelectionChanged;
 
     internal void OnSelectionChanged() => SelectionChanged?.Invoke(this, EventArgs.Empty);
+}
+
+/// <summary>The caret of a <see cref="TextArea"/>.</summary>
+public sealed class Caret
+{
+    internal Caret()
+    {
+    }
+
+    /// <summary>Raised when the caret moves to another offset.</summary>
+    public event EventHandler? PositionChanged;
+
+    internal void OnPositionChanged() => PositionChanged?.Invoke(this, EventArgs.Empty);
 }
