@@ -350,8 +350,7 @@ public partial class MainWindow
             Items =
             {
                 ExportRenderedHtmlMenuItem, ExportRenderedPdfMenuItem, ExportPagelessPdfMenuItem, ExportMermaidSvgMenuItem,
-                new Separator(), ConvertHtmlToMarkdownMenuItem, ConvertMarkdownToHtmlMenuItem,
-                new Separator(), PrintRenderedMenuItem
+                PrintRenderedMenuItem, new Separator(), ConvertHtmlToMarkdownMenuItem, ConvertMarkdownToHtmlMenuItem
             }
         };
         PreviewTitleText.VerticalAlignment = VerticalAlignment.Center;

@@ -46,6 +46,9 @@ public partial class MainWindow
         ExportMermaidSvgMenuItem.Visibility = Shown(mode == RenderMode.Mermaid);
         ConvertHtmlToMarkdownMenuItem.Visibility = Shown(mode == RenderMode.Html);
         ConvertMarkdownToHtmlMenuItem.Visibility = Shown(mode == RenderMode.Markdown);
+        // The separator above the conversions goes with them.
+        foreach (var separator in menu.Items.OfType<Separator>())
+            separator.Visibility = Shown(mode is RenderMode.Html or RenderMode.Markdown);
         // Every export and the print read the page, so they wait until the page exists.
         var pageReady = previewReady && PreviewWebView.CoreWebView2 is not null;
         foreach (var item in new[] { ExportRenderedHtmlMenuItem, ExportRenderedPdfMenuItem,
