@@ -342,14 +342,8 @@ public partial class MainWindow
             // The existing text is converted to the chosen format, keeping the selection, and the
             // pasted content then replaces that selection.
             var target = dialog.Choice == RichPasteChoice.Html ? RenderMode.Html : RenderMode.Markdown;
-            var prepared = SwiftEngine.PrepareRichPaste(
-                Editor.Document.Text, Editor.SelectionStart, Editor.SelectionLength, target);
-            Editor.Document.Text = prepared.Text;
-            Editor.Select(prepared.SelectionStart, prepared.SelectionLength);
-            ModePicker.SelectedItem = RenderModes.FirstOrDefault(option => option.Value == target);
+            ConvertPlainDocument(document, target);
             InsertRichContent(rich, target);
-            // The converted document opens with its render in view.
-            if (document.PaneVisibility == PaneVisibility.SourceOnly) SetPaneVisibility(PaneVisibility.Both);
             return true;
         }
         catch (Exception ex) when (ex is SwiftEngineException or InvalidOperationException or System.Runtime.InteropServices.ExternalException)
@@ -357,6 +351,19 @@ public partial class MainWindow
             StatusText.Text = $"Could not paste: {ex.Message}";
             return true;
         }
+    }
+
+    /// <summary>Turns the plain document into HTML or Markdown through the engine, keeping its text
+    /// and selection, and shows the converted document's render.</summary>
+    private void ConvertPlainDocument(EditorTabDocument document, RenderMode target)
+    {
+        var prepared = SwiftEngine.PrepareRichPaste(
+            Editor.Document.Text, Editor.SelectionStart, Editor.SelectionLength, target);
+        Editor.Document.Text = prepared.Text;
+        Editor.Select(prepared.SelectionStart, prepared.SelectionLength);
+        ModePicker.SelectedItem = RenderModes.FirstOrDefault(option => option.Value == target);
+        // The converted document opens with its render in view.
+        if (document.PaneVisibility == PaneVisibility.SourceOnly) SetPaneVisibility(PaneVisibility.Both);
     }
 
     // Replaces the selection with the clipboard's formatted content written in HTML or Markdown.

@@ -489,21 +489,13 @@ public partial class MainWindow
             mode = dialog.Choice == RichPasteChoice.Markdown ? RenderMode.Markdown : RenderMode.Html;
             try
             {
-                var text = Editor.Document.Text;
-                var (start, length) = (Editor.SelectionStart, Editor.SelectionLength);
-                var prepared = await Task.Run(() => SwiftEngine.PrepareRichPaste(text, start, length, mode));
-                if (!ReferenceEquals(document, activeDocument)) return;
-                Editor.Document.Text = prepared.Text;
-                Editor.Select(prepared.SelectionStart, prepared.SelectionLength);
+                ConvertPlainDocument(document, mode);
             }
             catch (SwiftEngineException ex)
             {
                 StatusText.Text = "Could not convert the document: " + ex.Message;
                 return;
             }
-            ModePicker.SelectedItem = RenderModes.FirstOrDefault(option => option.Value == mode);
-            // The converted document opens with its render in view.
-            if (document.PaneVisibility == PaneVisibility.SourceOnly) SetPaneVisibility(PaneVisibility.Both);
         }
 
         // Mermaid labels take HTML, so a diagram gets the image as an img tag.
