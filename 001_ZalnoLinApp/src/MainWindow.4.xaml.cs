@@ -315,6 +315,7 @@ namespace ZalnoLin.App
             ExpandAllButton.Click += ExpandAllButton_Click;
             CollapseAllButton.Click += CollapseAllButton_Click;
             RenderActionsButton.Click += RenderActionsButton_Click;
+            RenderActionsButton.ContextMenuOpening += RenderActionsButton_ContextMenuOpening;
             ExportRenderedHtmlMenuItem.Click += ExportRenderedHtmlMenuItem_Click;
             ExportRenderedPdfMenuItem.Click += ExportRenderedPdfMenuItem_Click;
             ExportPagelessPdfMenuItem.Click += ExportPagelessPdfMenuItem_Click;

@@ -473,7 +473,7 @@ public partial class MainWindow
 
     private UIElement BuildHelpPanel()
     {
-        Text(HelpCloseButton, "Close", "Close help (Esc)");
+        Text(HelpCloseButton, "Close", "Close help");
         HelpText.FontFamily = new FontFamily("Consolas");
         HelpText.Margin = new Thickness(4);
         HelpPanel.Visibility = Visibility.Collapsed;

@@ -136,8 +136,9 @@ public partial class MainWindow
         if (RenderTreeActive && (force || text != renderedPaneSource))
             ApplyOutline(ComputeOutline(text, mode));
         renderedPaneSource = text;
-        if (!force && renderSource == lastRequestedRenderSource) return;
+        if (!force && renderSource == lastRequestedRenderSource && mode == lastRequestedRenderMode) return;
         lastRequestedRenderSource = renderSource;
+        lastRequestedRenderMode = mode;
 
         var generation = ++previewRenderGeneration;
         string html;
@@ -240,9 +241,20 @@ public partial class MainWindow
         if (TransformPicker.ItemsSource is not null && previous is not null
             && previous.Select(transform => transform.Id).SequenceEqual(transforms.Select(transform => transform.Id)))
             return;
-        TransformPicker.ItemsSource = transforms;
-        TransformPicker.SelectedItem = transforms.FirstOrDefault(transform => transform.Id == document.SelectedTransformId)
-            ?? transforms.FirstOrDefault();
+        // Filled with the selectors off, as a tab switch fills them: only a pick the user makes is
+        // stored as the document's choice.
+        var wasReady = selectorsReady;
+        selectorsReady = false;
+        try
+        {
+            TransformPicker.ItemsSource = transforms;
+            TransformPicker.SelectedItem = transforms.FirstOrDefault(transform => transform.Id == document.SelectedTransformId)
+                ?? transforms.FirstOrDefault();
+        }
+        finally
+        {
+            selectorsReady = wasReady;
+        }
     }
 
     private async void PreviewWebView_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -611,8 +623,10 @@ public partial class MainWindow
         var run = renderTypingRun;
         var continuesRun = run is not null && edit.BlockIsDirty
             && edit.BlockStart == run.BlockStart && edit.TextOffset == run.NextTextOffset;
-        // A block typed into has a stale map: only the run knows where its caret is.
+        // A block typed into has a stale map: only the run knows where its caret is. Indent and
+        // outdent work on the list line, which the block's start names.
         int? pageLocation = continuesRun ? run!.SourceLocation
+            : edit.Kind is RenderEditKind.Indent or RenderEditKind.Outdent ? LivePageOffset(edit.BlockStart)
             : !edit.BlockIsDirty && edit.SourceOffset is int offset ? LivePageOffset(offset) : null;
         if (pageLocation is not int renderLocation)
         {
@@ -743,10 +757,10 @@ public partial class MainWindow
             {
                 // Depth is the list line's indentation, by the width of its own marker.
                 var lineStart = RenderPaneSourceEditing.LineRange(source, location).Start;
-                var indentation = 0;
-                while (lineStart + indentation < source.Length && source[lineStart + indentation] is ' ' or '\t') indentation++;
-                var marker = BlockMarkerLength(source, lineStart) - indentation;
-                var width = marker > 0 ? marker : 2;
+                var indentation = RenderPaneSourceEditing.ListItemIndent(source, lineStart + 1) ?? 0;
+                // The marker ends at the first space after the indentation.
+                var bodyStart = source.IndexOf(' ', lineStart + indentation) + 1;
+                var width = RenderPaneSourceEditing.ListMarkerRangeAtBodyStart(source, bodyStart)?.Length ?? 2;
                 if (edit.Kind == RenderEditKind.Indent)
                 {
                     Editor.Document.Insert(lineStart, new string(' ', width));

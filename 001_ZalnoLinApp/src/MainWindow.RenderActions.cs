@@ -26,16 +26,13 @@ public partial class MainWindow
     /// mmd, or a pre or div element with the mermaid class. The n-th of them in the source is the
     /// n-th diagram on the rendered page.
     /// </summary>
-    private static readonly Regex MermaidBlockOpening = new(
-        @"^[ \t]*(?:`{3,}|~{3,})[ \t]*(?:mermaid|mmd)[ \t]*\r?$|<(?:pre|div)\b[^>]*\bclass\s*=\s*[""'][^""']*\bmermaid\b",
-        RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant);
+    [GeneratedRegex(@"^[ \t]*(?:`{3,}|~{3,})[ \t]*(?:mermaid|mmd)[ \t]*\r?$|<(?:pre|div)\b[^>]*\bclass\s*=\s*[""'][^""']*\bmermaid\b", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.CultureInvariant)]
+    private static partial Regex MermaidBlockOpening();
 
     /// <summary>The Mermaid selection the editor's context menu offered to convert, or null.</summary>
     private ValidatedMermaidSelection? validatedMermaidSelection;
 
     private static Visibility Shown(bool shown) => shown ? Visibility.Visible : Visibility.Collapsed;
-
-    // ---------------------------------------------------------------- Render Export menu
 
     private void RenderActionsButton_Click(object sender, RoutedEventArgs e)
     {
@@ -57,20 +54,37 @@ public partial class MainWindow
         menu.IsOpen = true;
     }
 
+    /// <summary>A right-click opens the menu through the same per-mode pass as a click.</summary>
+    private void RenderActionsButton_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+    {
+        e.Handled = true;
+        RenderActionsButton_Click(sender, e);
+    }
+
     private async void ExportRenderedHtmlMenuItem_Click(object sender, RoutedEventArgs e)
     {
         if (activeDocument is not { } document) return;
-        var sidecar = document.DataUriSidecar;
-        var html = await EvaluatePreviewAsync<string>(
-            "(document.doctype ? '<!DOCTYPE ' + document.doctype.name + '>\\n' : '') + document.documentElement.outerHTML");
+        var mode = EditorSourceMode();
+        // The document is rendered again for the file, as Copy Special renders it, so nothing the
+        // pane adds for itself goes in and its images are the data URIs themselves. The readable
+        // strings page is the app's own, as the pane shows it.
+        var text = DataUriTokenization.Detokenize(Editor.Document.Text, document.DataUriSidecar).Text;
+        string? html;
+        try
+        {
+            html = mode == RenderMode.Ascii ? displayedPreviewHtml
+                : SwiftEngine.RenderDocument(text, mode, SelectedRenderTheme()).Html;
+        }
+        catch (Exception ex) when (IsRenderFailure(ex))
+        {
+            StatusText.Text = "Could not export the rendered page: " + ex.Message;
+            return;
+        }
         if (html is null)
         {
             StatusText.Text = "The rendered page is not available yet.";
             return;
         }
-        // In Edit mode the page links images by asset URL; the file gets the data URIs themselves.
-        foreach (var (key, dataUri) in sidecar)
-            html = html.Replace(AssetUrlExpansion.AssetUrl(key), dataUri, StringComparison.Ordinal);
         var path = AskExportPath(document, "Export Rendered HTML", ".html", "HTML|*.html;*.htm");
         if (path is null) return;
         try
@@ -170,8 +184,6 @@ public partial class MainWindow
         StatusText.Text = $"Opened the rendered diagram as {name}.";
     }
 
-    // ---------------------------------------------------------------- Conversions
-
     private async void ConvertHtmlToMarkdownMenuItem_Click(object sender, RoutedEventArgs e) =>
         await ConvertMarkupAsync(MarkupConversion.HtmlToMarkdown);
 
@@ -217,7 +229,7 @@ public partial class MainWindow
             StatusText.Text = "Select one whole, valid Mermaid block to convert.";
             return;
         }
-        var ordinal = MermaidBlockOpening.Matches(Editor.Document.Text[..selection.Start]).Count;
+        var ordinal = MermaidBlockOpening().Matches(Editor.Document.Text[..selection.Start]).Count;
         var svg = await RenderedMermaidSvgAsync(ordinal);
         if (svg is null)
         {
@@ -262,8 +274,6 @@ public partial class MainWindow
         + " var svg = block && (block.tagName.toLowerCase() === 'svg' ? block : block.querySelector('svg'));"
         + " return svg ? new XMLSerializer().serializeToString(svg) : null; })()");
 
-    // ---------------------------------------------------------------- Editor context menu
-
     private void Editor_ContextMenuOpening(object sender, ContextMenuEventArgs e)
     {
         var mode = EditorSourceMode();
@@ -297,8 +307,6 @@ public partial class MainWindow
         InsertDocumentPropertiesMenuItem.Visibility = Shown(
             format is DocumentMetadataFormat.YamlFrontMatter or DocumentMetadataFormat.HtmlHead);
     }
-
-    // ---------------------------------------------------------------- Document properties
 
     /// <summary>Where a format keeps its properties, or null for a format that has no place.</summary>
     private static DocumentMetadataFormat? MetadataFormatFor(RenderMode mode) => mode switch
@@ -359,8 +367,6 @@ public partial class MainWindow
         Editor.Select(insertion.Offset + resolved.CursorOffset, 0);
         Editor.Focus();
     }
-
-    // ---------------------------------------------------------------- Images
 
     private async void InsertImageMenuItem_Click(object sender, RoutedEventArgs e)
     {
@@ -516,8 +522,6 @@ public partial class MainWindow
         StatusText.Text = $"Inserted {image.FileName} ({image.Bytes.Length:N0} bytes) as a data URI.";
     }
 
-    // ---------------------------------------------------------------- Copy Special
-
     private void CopySpecialHtmlOnlyMenuItem_Click(object sender, RoutedEventArgs e) => CopySpecial(multiVariant: false);
 
     private void CopySpecialMultiVariantMenuItem_Click(object sender, RoutedEventArgs e) => CopySpecial(multiVariant: true);
@@ -554,8 +558,6 @@ public partial class MainWindow
             StatusText.Text = "Could not copy: " + ex.Message;
         }
     }
-
-    // ---------------------------------------------------------------- Shared
 
     /// <summary>The document's name without its extension, for the files made from it.</summary>
     private static string BaseNameOf(EditorTabDocument document) => Path.GetFileNameWithoutExtension(document.Title);

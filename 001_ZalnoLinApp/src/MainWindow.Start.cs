@@ -170,6 +170,7 @@ public partial class MainWindow
     private string? storedHtmlResyncSource;
     private string? renderedPaneSource;
     private string? lastRequestedRenderSource;
+    private RenderMode? lastRequestedRenderMode;
     private string? loadedPreviewSource;
     private string? displayedPreviewHtml;
     private RenderTypingRun? renderTypingRun;
@@ -315,9 +316,12 @@ public partial class MainWindow
         SaveDocumentSession(false);
     }
 
-    /// <summary>Asks about each unsaved tab; false when one was cancelled or failed to save.</summary>
+    /// <summary>Asks about each unsaved tab; false when one was cancelled or failed to save. With
+    /// session autosave on, the session keeps unsaved tabs and brings them back, so nothing is
+    /// asked.</summary>
     private async Task<bool> ConfirmCloseAsync()
     {
+        if (sessionAutosaveSeconds > 0) return true;
         foreach (var document in documents.Where(candidate => candidate.IsDirty).ToList())
         {
             SwitchToDocument(document, false);

@@ -663,7 +663,11 @@ public partial class MainWindow
             // not offer to reload content this window wrote itself.
             document.NoteDiskState();
             sessionDirty = true;
-            if (document == activeDocument) UpdateWindowTitle();
+            if (document == activeDocument)
+            {
+                UpdateWindowTitle();
+                UpdatePathPanel(document);
+            }
             StatusText.Text = $"Saved {Path.GetFileName(document.FilePath)}";
             // Auto mode is resolved from the path, which Save As may just have changed, so the
             // render is scheduled again.
@@ -726,8 +730,8 @@ public partial class MainWindow
     {
         get
         {
-            var assembly = System.Reflection.Assembly.GetEntryAssembly();
-            var information = assembly?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            var assembly = Assembly.GetEntryAssembly();
+            var information = assembly?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
             // Anything after '+' in the informational version is dropped, so "1.2.3+abc" shows as
             // "1.2.3".
             if (!string.IsNullOrWhiteSpace(information)) return information.Split('+')[0];
