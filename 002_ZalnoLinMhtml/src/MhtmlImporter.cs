@@ -6,6 +6,10 @@ namespace ZalnoLin.Mhtml;
 
 public static partial class MhtmlImporter
 {
+    // Legacy code pages such as windows-1252 exist on .NET only once this provider is registered,
+    // and MimeKit has to find them there from its first charset lookup on.
+    static MhtmlImporter() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     /// <summary>
     /// Checks the extension only, ignoring case; the content is not inspected.
     /// </summary>

@@ -62,6 +62,25 @@ public sealed class MhtmlTests
         await Assert.ThrowsAsync<InvalidDataException>(() => MhtmlImporter.ImportAsync(new MemoryStream(Encoding.ASCII.GetBytes(archive))));
     }
 
+    [Fact]
+    public async Task LegacyCodePagePartKeepsItsAccentedLetters()
+    {
+        var result = await Import("""
+            MIME-Version: 1.0
+            Content-Type: multipart/related; boundary="b"; type="text/html"
+
+            --b
+            Content-Type: text/html; charset="windows-1252"
+            Content-Transfer-Encoding: quoted-printable
+
+            <p>Caf=E9 costs 5 =80</p>
+            --b--
+
+            """);
+
+        Assert.Equal("<p>Café costs 5 €</p>", result.Html.Trim());
+    }
+
     [Theory]
     [InlineData(@"C:\saved\page.MHT", true)]
     [InlineData("page.mhtml", true)]
