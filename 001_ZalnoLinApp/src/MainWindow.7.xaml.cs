@@ -153,7 +153,7 @@ public partial class MainWindow : Window
         // The outline may lag the editor text, so the location is clamped into the current
         // document.
         var offset = Math.Clamp(node.Location, 0, Editor.Document.TextLength);
-        var reveal = new PendingOutlineReveal(document.Id, offset, node.HeadingOrdinal, node.IsTitle);
+        var reveal = new PendingOutlineReveal(document.Id, offset);
         // A later selection replaces this one, and the deferred reveal compares against the stored
         // value.
         pendingOutlineReveal = reveal;

@@ -367,13 +367,19 @@ public partial class MainWindow
     }
 
     // Replaces the selection with the clipboard's formatted content written in HTML or Markdown.
-    // Embedded images become tokens in the document's sidecar, as they do when a file opens.
     private void InsertRichContent(RichClipboardContent rich, RenderMode mode)
     {
         if (activeDocument is not { } document) return;
         var markup = mode == RenderMode.Html
             ? rich.Html
             : SwiftEngine.ConvertMarkup(rich.Html, MarkupConversion.HtmlToMarkdown);
+        ReplaceSelectionWithMarkup(document, markup);
+    }
+
+    // Replaces the selection with markup, the caret after it. Embedded images become tokens in the
+    // document's sidecar, as they do when a file opens.
+    private void ReplaceSelectionWithMarkup(EditorTabDocument document, string markup)
+    {
         var tokenized = DataUriTokenization.Tokenize(markup, document.DataUriSidecar);
         document.DataUriSidecar = tokenized.Sidecar;
         var start = Editor.SelectionStart;

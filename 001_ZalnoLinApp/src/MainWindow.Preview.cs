@@ -450,7 +450,7 @@ public partial class MainWindow
                     ApplyRenderCaret(message);
                     break;
                 case "renderFocus":
-                    RenderPane_FocusChanged(message.TryGetProperty("focused", out var focused) && focused.ValueKind == JsonValueKind.True);
+                    RenderPane_FocusChanged(MessageFlag(message, "focused"));
                     if (renderPaneHasFocus) externalCaretRenderer?.SetCaret(Editor.CaretOffset);
                     break;
                 case "renderEdit":
@@ -780,7 +780,7 @@ public partial class MainWindow
         caret = Math.Clamp(caret, 0, Editor.Document.TextLength);
         Editor.Select(caret, 0);
         externalCaretRenderer?.SetCaret(caret);
-        if (!keepsRun || edit.Kind is not (RenderEditKind.Insert or RenderEditKind.DeleteBackward or RenderEditKind.DeleteForward))
+        if (!keepsRun)
         {
             await RerenderAfterPageEditAsync();
             return;
@@ -892,12 +892,13 @@ public partial class MainWindow
             return;
         }
 
-        // The page's own block splitting says which block holds the change.
-        var spanJson = await ExecutePreviewScriptAsync(
-            $"window.brarinixTopLevelBlockSpan ? window.brarinixTopLevelBlockSpan({change.Start}) : null");
+        // The page's own block splitting says which block holds the change: its [start, length],
+        // or null where the page found none.
+        (int Start, int Extent)? span = await EvaluatePreviewAsync<int[]>(
+            $"window.brarinixTopLevelBlockSpan ? window.brarinixTopLevelBlockSpan({change.Start}) : null")
+            is [var start, var extent] ? (start, extent) : null;
         // Another keystroke came meanwhile; its own run or render takes over.
         if (revision != editorTextRevision || renderTypingRun is not null) return;
-        var span = BlockSpanOf(spanJson);
         if (span is null || SelectiveRender.Patch(displayed, live, _ => span) is not { } patch)
         {
             await RerenderAfterPageEditAsync();
@@ -935,19 +936,6 @@ public partial class MainWindow
         }
         storedHtmlResyncTimer.Stop();
         storedHtmlResyncTimer.Start();
-    }
-
-    /// <summary>The page's [start, length] of a block; null where the page found none.</summary>
-    private static (int Start, int Extent)? BlockSpanOf(string json)
-    {
-        try
-        {
-            return JsonSerializer.Deserialize<int[]>(json) is [var start, var extent] ? (start, extent) : null;
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
     }
 
     private async void StoredHtmlResyncTimer_Tick(object? sender, EventArgs e)

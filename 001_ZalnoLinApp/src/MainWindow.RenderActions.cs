@@ -68,7 +68,7 @@ public partial class MainWindow
         // The document is rendered again for the file, as Copy Special renders it, so nothing the
         // pane adds for itself goes in and its images are the data URIs themselves. The readable
         // strings page is the app's own, as the pane shows it.
-        var text = DataUriTokenization.Detokenize(Editor.Document.Text, document.DataUriSidecar).Text;
+        var text = document.DetokenizedText().Text;
         string? html;
         try
         {
@@ -514,11 +514,7 @@ public partial class MainWindow
             return;
         }
         // The editor holds a short token; the sidecar keeps the data URI it stands for.
-        var tokenized = DataUriTokenization.Tokenize(insertion, document.DataUriSidecar);
-        document.DataUriSidecar = tokenized.Sidecar;
-        var selectionStart = Editor.SelectionStart;
-        Editor.Document.Replace(selectionStart, Editor.SelectionLength, tokenized.EditorText);
-        Editor.Select(selectionStart + tokenized.EditorText.Length, 0);
+        ReplaceSelectionWithMarkup(document, insertion);
         StatusText.Text = $"Inserted {image.FileName} ({image.Bytes.Length:N0} bytes) as a data URI.";
     }
 

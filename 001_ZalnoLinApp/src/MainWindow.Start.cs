@@ -355,8 +355,7 @@ public partial class MainWindow
             untitledName,
             sidecar ?? new Dictionary<string, string>(StringComparer.Ordinal))
         {
-            IsDirty = isDirty,
-            PaneVisibility = OpenPanesForPath(filePath)
+            IsDirty = isDirty
         };
     }
 
