@@ -132,13 +132,13 @@ public static class SvgMetadataCodec
 
         // An element added to an existing metadata declares the namespace itself unless the
         // metadata or the root already does, since an unbound prefix would break the document.
-        var metadataTag = svg[metadata.Start..(svg.IndexOf('>', metadata.Start) + 1)];
+        var metadataTag = svg[metadata.Start..InnerStart(svg, metadata)];
         var declaration = $"xmlns:dc=\"{DublinCoreNamespace}\"";
         var element = metadataTag.Contains(declaration) || head.RootTag.Contains(declaration)
             ? $"<dc:{name}>{Escape(value)}</dc:{name}>"
             : $"<dc:{name} {declaration}>{Escape(value)}</dc:{name}>";
         // It goes in as the last child, on a line of its own before the closing tag's line.
-        var close = svg.LastIndexOf("</", metadata.End - 1, metadata.End - metadata.Start, StringComparison.Ordinal);
+        var close = InnerEnd(svg, metadata);
         var lineStart = close;
         while (lineStart > 0 && svg[lineStart - 1] is ' ' or '\t')
         {
