@@ -446,7 +446,7 @@ static void render_html(buf *b, const char *s, size_t n, int theme)
   if (!whole) page_close(b);
 }
 
-static result *render(const char *s, size_t n, int mode, int theme)
+static result *render(const char *s, size_t n, int mode, int theme, int spans)
 {
   if (mode == AUTO) mode = detect(s, n);
   if (mode == ASCII) return fail("ASCII mode is rendered by the application, not the engine.");
@@ -454,7 +454,7 @@ static result *render(const char *s, size_t n, int mode, int theme)
   if (mode == HTML) render_html(&b, s, n, theme);
   else {
     page_open(&b, theme, NULL, 0);
-    if (mode == MARKDOWN) md_render(&b, s, n, 0, 0, 1, NULL);
+    if (mode == MARKDOWN) md_render(&b, s, n, spans, 0, 1, NULL);
     else if (mode == SVG) bput(&b, s, n);
     else {
       bputs(&b, mode == MERMAID ? "<pre class=\"mermaid\">" : "<pre>");
@@ -468,22 +468,16 @@ static result *render(const char *s, size_t n, int mode, int theme)
   return r;
 }
 
-EXPORT void *brarinix_engine_render(const uint8_t *in, intptr_t n) { return render(S(in), (size_t)n, AUTO, 0); }
+EXPORT void *brarinix_engine_render(const uint8_t *in, intptr_t n) { return render(S(in), (size_t)n, AUTO, 0, 0); }
 
 EXPORT void *brarinix_engine_render_with_options(const uint8_t *in, intptr_t n, int32_t mode, int32_t theme)
 {
-  return render(S(in), (size_t)n, mode, theme);
+  return render(S(in), (size_t)n, mode, theme, 0);
 }
 
 EXPORT void *brarinix_engine_render_markdown_editor(const uint8_t *in, intptr_t n, int32_t theme, int32_t spans)
 {
-  buf b = {0};
-  page_open(&b, theme, NULL, 0);
-  md_render(&b, S(in), (size_t)n, spans != 0, 0, 1, NULL);
-  page_close(&b);
-  result *r = ok(b);
-  r->mode = MARKDOWN;
-  return r;
+  return render(S(in), (size_t)n, MARKDOWN, theme, spans != 0);
 }
 
 EXPORT void *brarinix_engine_render_markdown_fragment(const uint8_t *in, intptr_t n, intptr_t offset)

@@ -229,12 +229,13 @@ typedef struct { size_t off; buf text; int u16; } run;
 static int run_cmp(const void *a, const void *b)
 {
   const run *x = a, *y = b;
-  return (x->off > y->off) - (x->off < y->off) ? (x->off > y->off) - (x->off < y->off) : x->u16 - y->u16;
+  int c = (x->off > y->off) - (x->off < y->off);
+  return c ? c : x->u16 - y->u16;
 }
 
 EXPORT void *brarinix_engine_extract_ascii(const uint8_t *in, intptr_t n, const uint8_t *json, intptr_t jn)
 {
-  const unsigned char *s = in ? in : (const unsigned char *)"";
+  const unsigned char *s = (const unsigned char *)S(in);
   const char *j = S(json);
   int minLen = json_int(j, (size_t)jn, "minLen", 6), ratio = json_int(j, (size_t)jn, "alphaRatio", 80);
   int want8 = json_int(j, (size_t)jn, "utf8", 1), want16 = json_int(j, (size_t)jn, "utf16", 0);

@@ -11,19 +11,18 @@
 typedef struct { size_t s, e; } line;          /* a line's segment: start (after any container
                          markers) and end (before \r\n) */
 typedef struct { buf *b; const char *src; long *u; int spans; long base; buf *outline; int k; } md;
-typedef struct { buf m; long t, s; int has; size_t last; } smap;
+typedef struct { buf m; long t, s; size_t last; } smap;
 
 static long pos(md *c, size_t i) { return c->base + c->u[i]; }
 
 static void map_add(smap *m, long t, long s)
 {
-  if (m->has && s - m->s == t - m->t) return;
-  if (m->has && t == m->t) m->m.n = m->last; /* text offsets rise: the later source wins */
+  if (m->m.n && s - m->s == t - m->t) return;
+  if (m->m.n && t == m->t) m->m.n = m->last; /* text offsets rise: the later source wins */
   m->last = m->m.n;
   bprintf(&m->m, m->m.n ? ",%ld:%ld" : "%ld:%ld", t, s);
   m->t = t;
   m->s = s;
-  m->has = 1;
 }
 
 static size_t first(md *c, line *l)
@@ -278,7 +277,7 @@ static void blocks(md *c, line *L, int n)
   for (int i = 0; i < n;) {
     line *l = &L[i];
     char ch;
-    size_t flen, cs;
+    size_t flen;
     int level;
     if (blank(c, l)) { i++; continue; }
     if (fence(c, l, &ch, &flen)) {
@@ -344,7 +343,7 @@ static void blocks(md *c, line *L, int n)
       bputs(c->b, "</blockquote>\n");
       free(sub);
       i = j;
-    } else if (item(c, l, &cs)) {
+    } else if (item(c, l, NULL)) {
       int used;
       list(c, L + i, n - i, &used);
       i += used;
@@ -366,7 +365,7 @@ void md_render(buf *b, const char *s, size_t n, int spans, long base, int frontM
   long *u = malloc(sizeof *u * (n + 1));
   u[0] = 0;
   for (size_t i = 0; i < n; i++)
-    u[i + 1] = u[i] + (((unsigned char)s[i] & 0xC0) == 0x80 ? 0 : (unsigned char)s[i] >= 0xF0 ? 2 : 1);
+    u[i + 1] = u[i] + u16len(s + i, 1);
   int cap = 16, k = 0;
   line *L = malloc(sizeof *L * (size_t)cap);
   for (size_t i = 0; i < n;) {
