@@ -28,8 +28,6 @@ public class TextEditor : Control
     // Set while the text box is being brought in step with the document, so its own change
     // notification is not taken for typing.
     private bool syncing;
-    private bool wordWrap;
-    private bool showLineNumbers;
     // The selection and caret last reported, so each event is raised only for a real move.
     private (int Start, int Length) reportedSelection;
     private int reportedCaret;
@@ -53,7 +51,7 @@ public class TextEditor : Control
         textBox.TextChanged += TextBox_TextChanged;
         textBox.PreviewKeyDown += TextBox_PreviewKeyDown;
         var options = new TextEditorOptions();
-        textView = new TextView(textBox, options) { Document = document };
+        textView = new TextView(textBox, options, () => document);
         lineNumbers = new LineNumberMargin(textBox, () => document) { Visibility = Visibility.Collapsed };
         // Scrolling moves the text under the view layer and the line numbers, so both are drawn
         // again; a caret move moves the current line.
@@ -98,7 +96,6 @@ public class TextEditor : Control
             document.Changed -= Document_Changed;
             document = value;
             document.Changed += Document_Changed;
-            textView.Document = document;
             SetBoxText(document.Text);
             OnTextChanged();
             ReportCaretAndSelection();
@@ -111,10 +108,9 @@ public class TextEditor : Control
     /// <summary>Whether long lines wrap at the editor's width.</summary>
     public bool WordWrap
     {
-        get => wordWrap;
+        get => textBox.TextWrapping == TextWrapping.Wrap;
         set
         {
-            wordWrap = value;
             textBox.TextWrapping = value ? TextWrapping.Wrap : TextWrapping.NoWrap;
             textBox.HorizontalScrollBarVisibility = value ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
         }
@@ -123,12 +119,8 @@ public class TextEditor : Control
     /// <summary>Whether line numbers are shown left of the text.</summary>
     public bool ShowLineNumbers
     {
-        get => showLineNumbers;
-        set
-        {
-            showLineNumbers = value;
-            lineNumbers.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-        }
+        get => lineNumbers.Visibility == Visibility.Visible;
+        set => lineNumbers.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>The highlighting of the document, or null for none.</summary>
@@ -175,7 +167,7 @@ public class TextEditor : Control
     /// <summary>Scrolls so the 1-based line <paramref name="line"/> is in view.</summary>
     public void ScrollToLine(int line)
     {
-        var offset = document.GetLineByNumber(Math.Clamp(line, 1, document.GetLineByOffset(document.TextLength).LineNumber)).Offset;
+        var offset = document.GetLineByNumber(Math.Clamp(line, 1, document.LineCount)).Offset;
         textBox.UpdateLayout();
         var row = textBox.GetLineIndexFromCharacterIndex(offset);
         if (row >= 0) textBox.ScrollToLine(row);

@@ -59,7 +59,7 @@ public sealed class MhtmlTests
     {
         const string archive = "MIME-Version: 1.0\r\nContent-Type: text/plain\r\n\r\nhello\r\n";
 
-        await Assert.ThrowsAsync<InvalidDataException>(() => MhtmlImporter.ImportAsync(new MemoryStream(Encoding.ASCII.GetBytes(archive))));
+        await Assert.ThrowsAsync<InvalidDataException>(() => Import(archive));
     }
 
     [Fact]

@@ -1,9 +1,6 @@
 // Part of a small stand-in for the AvalonEdit editor control, which NuGet here does not serve.
 // It holds only what ZalnoLin.App calls. This file: highlighting definitions and their manager.
 
-using System.Text.RegularExpressions;
-using System.Windows.Media;
-
 namespace ICSharpCode.AvalonEdit.Highlighting;
 
 /// <summary>A syntax highlighting definition, as loaded from a grammar.</summary>
@@ -25,22 +22,10 @@ public sealed class HighlightingManager
     public static HighlightingManager Instance { get; } = new();
 }
 
-/// <summary>A definition read from a grammar: its named colours and its main rule set.</summary>
-internal sealed record HighlightingDefinition(
-    string Name,
-    IReadOnlyDictionary<string, Brush> Colors,
-    HighlightingRuleSet MainRuleSet) : IHighlightingDefinition;
-
-/// <summary>Rules, keyword lists and spans, tried in the order the grammar lists them.</summary>
-internal sealed record HighlightingRuleSet(
-    IReadOnlyList<HighlightingRule> Rules,
-    IReadOnlyList<HighlightingSpan> Spans);
-
-/// <summary>Text matching <paramref name="Pattern"/> takes the colour <paramref name="Color"/>.</summary>
-internal sealed record HighlightingRule(Regex Pattern, string Color);
-
 /// <summary>
-/// From a match of <paramref name="Begin"/> to one of <paramref name="End"/> (or the line's end when
-/// there is none) the text takes the colour <paramref name="Color"/>.
+/// A definition read from a valid grammar. The stand-in draws no highlighting, so it keeps nothing
+/// of the grammar.
 /// </summary>
-internal sealed record HighlightingSpan(Regex Begin, Regex? End, string? Color);
+internal sealed class HighlightingDefinition : IHighlightingDefinition
+{
+}

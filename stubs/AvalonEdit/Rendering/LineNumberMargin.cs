@@ -26,8 +26,7 @@ internal sealed class LineNumberMargin : FrameworkElement
     /// <summary>Wide enough for the number of the last line.</summary>
     protected override Size MeasureOverride(Size availableSize)
     {
-        var text = document();
-        var digits = text.GetLineByOffset(text.TextLength).LineNumber.ToString(CultureInfo.InvariantCulture).Length;
+        var digits = document().LineCount.ToString(CultureInfo.InvariantCulture).Length;
         return new Size(Format(new string('9', digits)).Width + 2 * Padding, 0);
     }
 

@@ -19,17 +19,19 @@ public sealed class TextView : FrameworkElement
     private static readonly Brush CurrentLineBrush = CreateCurrentLineBrush();
     private readonly TextBox textBox;
     private readonly TextEditorOptions options;
+    private readonly Func<TextDocument> getDocument;
 
-    internal TextView(TextBox textBox, TextEditorOptions options)
+    internal TextView(TextBox textBox, TextEditorOptions options, Func<TextDocument> document)
     {
         this.textBox = textBox;
         this.options = options;
+        getDocument = document;
         options.Changed += (_, _) => InvalidateVisual();
         IsHitTestVisible = false;
     }
 
-    /// <summary>The document shown, or null before one is set.</summary>
-    public TextDocument? Document { get; internal set; }
+    /// <summary>The document shown.</summary>
+    public TextDocument Document => getDocument();
 
     /// <summary>The renderers drawn on this view, in order.</summary>
     public IList<IBackgroundRenderer> BackgroundRenderers { get; } = new List<IBackgroundRenderer>();
@@ -38,7 +40,7 @@ public sealed class TextView : FrameworkElement
     /// True once the text box has laid out its lines; before that <see cref="VisualLines"/> is empty
     /// and positions cannot be asked for.
     /// </summary>
-    public bool VisualLinesValid => Document != null && textBox.IsLoaded && textBox.GetFirstVisibleLineIndex() >= 0;
+    public bool VisualLinesValid => textBox.IsLoaded && textBox.GetFirstVisibleLineIndex() >= 0;
 
     /// <summary>One entry per document line at least partly in view, top to bottom.</summary>
     public IReadOnlyList<VisualLine> VisualLines
@@ -47,7 +49,7 @@ public sealed class TextView : FrameworkElement
         {
             var lines = new List<VisualLine>();
             if (!VisualLinesValid) return lines;
-            var document = Document!;
+            var document = Document;
             var first = textBox.GetFirstVisibleLineIndex();
             var last = textBox.GetLastVisibleLineIndex();
             if (last < first) return lines;
@@ -78,8 +80,7 @@ public sealed class TextView : FrameworkElement
     /// </summary>
     public Point GetVisualPosition(TextViewPosition position, VisualYPosition yPosition)
     {
-        var document = Document ?? throw new InvalidOperationException("The view has no document.");
-        var offset = document.GetOffset(position.Location);
+        var offset = Document.GetOffset(position.Location);
         var rect = textBox.GetRectFromCharacterIndex(offset);
         if (rect.IsEmpty) throw new InvalidOperationException("The text box has no layout yet.");
         var y = yPosition == VisualYPosition.LineTop ? rect.Top : rect.Bottom;
@@ -91,7 +92,7 @@ public sealed class TextView : FrameworkElement
     {
         if (options.HighlightCurrentLine && VisualLinesValid)
         {
-            var document = Document!;
+            var document = Document;
             var line = document.GetLineByOffset(Math.Clamp(textBox.CaretIndex, 0, document.TextLength));
             var top = textBox.GetRectFromCharacterIndex(line.Offset);
             var bottom = textBox.GetRectFromCharacterIndex(line.Offset + line.Length);

@@ -1,5 +1,5 @@
 // Part of a small stand-in for the AvalonEdit editor control, which NuGet here does not serve.
-// It holds only what ZalnoLin.App calls. This file: reads a grammar (XSHD) into a definition.
+// It holds only what ZalnoLin.App calls. This file: reads and checks a grammar (XSHD).
 
 using System.Text.RegularExpressions;
 using System.Windows.Media;
@@ -33,14 +33,15 @@ public static class HighlightingLoader
         if (root.Name != ns + "SyntaxDefinition")
             throw new FormatException($"The grammar's root is {root.Name}, not {ns + "SyntaxDefinition"}.");
 
-        var colors = new Dictionary<string, Brush>();
+        var colors = new HashSet<string>();
         XElement? ruleSet = null;
         foreach (var element in root.Elements())
         {
             if (element.Name == ns + "Color")
             {
                 var name = Required(element, "name");
-                if (!colors.TryAdd(name, ParseBrush(Required(element, "foreground"))))
+                CheckColor(Required(element, "foreground"));
+                if (!colors.Add(name))
                     throw new FormatException($"The colour {name} is defined twice.");
             }
             else if (element.Name == ns + "RuleSet")
@@ -52,23 +53,20 @@ public static class HighlightingLoader
         }
         if (ruleSet == null) throw new FormatException("The grammar has no RuleSet.");
 
-        return new HighlightingDefinition(
-            root.Attribute("name")?.Value ?? "",
-            colors,
-            ReadRuleSet(ruleSet, ns, colors));
+        CheckRuleSet(ruleSet, ns, colors);
+        return new HighlightingDefinition();
     }
 
-    private static HighlightingRuleSet ReadRuleSet(XElement ruleSet, XNamespace ns, Dictionary<string, Brush> colors)
+    private static void CheckRuleSet(XElement ruleSet, XNamespace ns, HashSet<string> colors)
     {
         var ignoreCase = ruleSet.Attribute("ignoreCase") is { } attribute && XmlConvert.ToBoolean(attribute.Value);
         var options = RegexOptions.CultureInvariant | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None);
-        var rules = new List<HighlightingRule>();
-        var spans = new List<HighlightingSpan>();
         foreach (var element in ruleSet.Elements())
         {
             if (element.Name == ns + "Rule")
             {
-                rules.Add(new HighlightingRule(ParseRegex(element.Value, options), ColorOf(element, colors)));
+                CheckRegex(element.Value, options);
+                CheckColorName(element, colors);
             }
             else if (element.Name == ns + "Keywords")
             {
@@ -76,20 +74,18 @@ public static class HighlightingLoader
                 if (words.Count == 0 || words.Any(word => word.Length == 0))
                     throw new FormatException("A Keywords list needs non-empty Word elements.");
                 // A keyword matches only as a whole word.
-                rules.Add(new HighlightingRule(ParseRegex(@"\b(?:" + string.Join("|", words) + @")\b", options), ColorOf(element, colors)));
+                CheckRegex(@"\b(?:" + string.Join("|", words) + @")\b", options);
+                CheckColorName(element, colors);
             }
             else if (element.Name == ns + "Span")
             {
                 var begin = element.Element(ns + "Begin") ?? throw new FormatException("A Span has no Begin.");
-                var end = element.Element(ns + "End");
-                spans.Add(new HighlightingSpan(
-                    ParseRegex(begin.Value, options),
-                    end == null ? null : ParseRegex(end.Value, options),
-                    element.Attribute("color") == null ? null : ColorOf(element, colors)));
+                CheckRegex(begin.Value, options);
+                if (element.Element(ns + "End") is { } end) CheckRegex(end.Value, options);
+                if (element.Attribute("color") != null) CheckColorName(element, colors);
             }
             else throw new FormatException($"Unknown element {element.Name.LocalName} in the RuleSet.");
         }
-        return new HighlightingRuleSet(rules, spans);
     }
 
     private static string Required(XElement element, string attribute) =>
@@ -97,19 +93,17 @@ public static class HighlightingLoader
             ? value
             : throw new FormatException($"{element.Name.LocalName} needs a {attribute} attribute.");
 
-    private static string ColorOf(XElement element, Dictionary<string, Brush> colors)
+    private static void CheckColorName(XElement element, HashSet<string> colors)
     {
         var name = Required(element, "color");
-        return colors.ContainsKey(name) ? name : throw new FormatException($"The colour {name} is not defined.");
+        if (!colors.Contains(name)) throw new FormatException($"The colour {name} is not defined.");
     }
 
-    private static Brush ParseBrush(string value)
+    private static void CheckColor(string value)
     {
         try
         {
-            var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));
-            brush.Freeze();
-            return brush;
+            _ = (Color)ColorConverter.ConvertFromString(value);
         }
         catch (Exception exception) when (exception is FormatException or NotSupportedException)
         {
@@ -117,12 +111,12 @@ public static class HighlightingLoader
         }
     }
 
-    private static Regex ParseRegex(string pattern, RegexOptions options)
+    private static void CheckRegex(string pattern, RegexOptions options)
     {
         if (pattern.Length == 0) throw new FormatException("A pattern is empty.");
         try
         {
-            return new Regex(pattern, options);
+            _ = new Regex(pattern, options);
         }
         catch (ArgumentException exception)
         {
