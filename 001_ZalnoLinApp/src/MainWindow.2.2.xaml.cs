@@ -125,10 +125,9 @@ public partial class MainWindow
                         var range = selection.getRangeAt(0);
                         if (!document.body.contains(range.commonAncestorContainer)) { return; }
                         var flat = flattened();
-                        var before = document.createRange();
-                        before.selectNodeContents(document.body);
-                        before.setEnd(range.startContainer, range.startOffset);
-                        var start = normalize(before.toString()).length;
+                        var start = flat.map.filter(function (point) {
+                          return range.comparePoint(point.node, point.offset) < 0;
+                        }).length;
                         var selected = normalize(range.toString());
                         var prefix = flat.text.slice(Math.max(0, start - 80), start);
                         var suffix = flat.text.slice(start + selected.length, start + selected.length + 80);
@@ -170,12 +169,13 @@ public partial class MainWindow
                         }
                         var end = Math.max(start, Math.min(flat.map.length, start + length));
                         var startPoint = flat.map[Math.min(start, flat.map.length - 1)];
+                        var pastLast = start >= flat.map.length ? 1 : 0;
                         var endPoint = end > start
                           ? flat.map[Math.min(end - 1, flat.map.length - 1)]
                           : startPoint;
                         var range = document.createRange();
-                        range.setStart(startPoint.node, startPoint.offset);
-                        range.setEnd(endPoint.node, end > start ? endPoint.offset + 1 : endPoint.offset);
+                        range.setStart(startPoint.node, startPoint.offset + pastLast);
+                        range.setEnd(endPoint.node, end > start ? endPoint.offset + 1 : endPoint.offset + pastLast);
                         var selection = window.getSelection();
                         window.__brarinixApplyingSelection = true;
                         selection.removeAllRanges();
@@ -1075,7 +1075,8 @@ public partial class MainWindow
 
                         var selection = window.getSelection();
                         if (!selection || !selection.rangeCount) { e.preventDefault(); return; }
-                        var range = selection.getRangeAt(0);
+                        var range = e.inputType === 'deleteWordBackward' && e.getTargetRanges().length
+                          ? e.getTargetRanges()[0] : selection.getRangeAt(0);
 
                         var found = blockOfOrPreceding(range.startContainer, range.startOffset);
                         if (!found) {

@@ -94,10 +94,9 @@ internal static class PreviewSelectionBridge
     var range = selection.getRangeAt(0);
     if (!document.body.contains(range.commonAncestorContainer)) { return; }
     var flat = flattened();
-    var before = document.createRange();
-    before.selectNodeContents(document.body);
-    before.setEnd(range.startContainer, range.startOffset);
-    var start = normalize(before.toString()).length;
+    var start = flat.map.filter(function (point) {
+      return range.comparePoint(point.node, point.offset) < 0;
+    }).length;
     var selected = normalize(range.toString());
     var prefix = flat.text.slice(Math.max(0, start - 80), start);
     var suffix = flat.text.slice(start + selected.length, start + selected.length + 80);
@@ -139,12 +138,13 @@ internal static class PreviewSelectionBridge
     }
     var end = Math.max(start, Math.min(flat.map.length, start + length));
     var startPoint = flat.map[Math.min(start, flat.map.length - 1)];
+    var pastLast = start >= flat.map.length ? 1 : 0;
     var endPoint = end > start
       ? flat.map[Math.min(end - 1, flat.map.length - 1)]
       : startPoint;
     var range = document.createRange();
-    range.setStart(startPoint.node, startPoint.offset);
-    range.setEnd(endPoint.node, end > start ? endPoint.offset + 1 : endPoint.offset);
+    range.setStart(startPoint.node, startPoint.offset + pastLast);
+    range.setEnd(endPoint.node, end > start ? endPoint.offset + 1 : endPoint.offset + pastLast);
     var selection = window.getSelection();
     window.__brarinixApplyingSelection = true;
     selection.removeAllRanges();

@@ -436,7 +436,8 @@ function brarinixWhenReady(install) {
 
     var selection = window.getSelection();
     if (!selection || !selection.rangeCount) { e.preventDefault(); return; }
-    var range = selection.getRangeAt(0);
+    var range = e.inputType === 'deleteWordBackward' && e.getTargetRanges().length
+      ? e.getTargetRanges()[0] : selection.getRangeAt(0);
 
     var found = blockOfOrPreceding(range.startContainer, range.startOffset);
     if (!found) {

@@ -289,7 +289,7 @@ function restoreSelection(saved) {
         if (!parent) {{ return NodeFilter.FILTER_REJECT; }}
         if (parent.closest && parent.closest('svg')) {{ return NodeFilter.FILTER_REJECT; }}
         var tag = parent.tagName ? parent.tagName.toLowerCase() : '';
-        if (tag === 'script' || tag === 'style' || tag === 'mark') {{ return NodeFilter.FILTER_REJECT; }}
+        if (tag === 'script' || tag === 'style' || (tag === 'mark' && parent.classList.contains('brarinix-find-hit'))) {{ return NodeFilter.FILTER_REJECT; }}
         return NodeFilter.FILTER_ACCEPT;
       }}
     }});

@@ -60,8 +60,8 @@ namespace ZalnoLin.App
         {
             Paragraph p => "<p>" + string.Concat(p.Inlines.Cast<Inline>().Select(InlineHtml)) + "</p>",
             Section section => string.Concat(section.Blocks.Cast<Block>().Select(BlockHtml)),
-            List list => (list.MarkerStyle is TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.Decimal ? "<ol>" : "<ul>")
-                + string.Concat(list.ListItems.Cast<ListItem>().Select(item => "<li>" + string.Concat(item.Blocks.Cast<Block>().Select(BlockHtml)) + "</li>")) + (list.MarkerStyle is TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.Decimal ? "</ol>" : "</ul>"),
+            List list => (list.MarkerStyle is TextMarkerStyle.LowerRoman or TextMarkerStyle.UpperRoman or TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.Decimal ? "<ol>" : "<ul>")
+                + string.Concat(list.ListItems.Cast<ListItem>().Select(item => "<li>" + string.Concat(item.Blocks.Cast<Block>().Select(BlockHtml)) + "</li>")) + (list.MarkerStyle is TextMarkerStyle.LowerRoman or TextMarkerStyle.UpperRoman or TextMarkerStyle.LowerLatin or TextMarkerStyle.UpperLatin or TextMarkerStyle.Decimal ? "</ol>" : "</ul>"),
             Table table => "<table>" + string.Concat(table.RowGroups.Cast<TableRowGroup>().SelectMany(group => group.Rows.Cast<TableRow>()).Select(row => "<tr>" + string.Concat(row.Cells.Cast<TableCell>().Select(cell => "<td>" + string.Concat(cell.Blocks.Cast<Block>().Select(BlockHtml)) + "</td>"))+"</tr>")) + "</table>",
             BlockUIContainer { Child: System.Windows.Controls.Image image } => ImageHtml(image),
             _ => ""
