@@ -108,10 +108,10 @@ public sealed class RenderedSourceMapper
         }
         else
         {
-            // A caret maps to the first unit starting at or after it, or to the last unit, and
+            // A caret maps to the first unit starting at or after it, or past the last unit, and
             // selects no text.
             int insertion = FindIndex(unit => unit.SourceRange.Start >= location);
-            start = insertion >= 0 ? insertion : Math.Max(0, units.Count - 1);
+            start = insertion >= 0 ? insertion : units.Count;
             end = start;
         }
 
@@ -121,7 +121,7 @@ public sealed class RenderedSourceMapper
         string prefix = UnitsToString(units.Skip(prefixStart).Take(start - prefixStart));
         string suffix = UnitsToString(units.Skip(end).Take(suffixEnd - end));
         // This is the scale SourceRange reads back, e.g. start 50 of 101 units gives 0.5.
-        double ratio = units.Count > 1 ? (double)start / (units.Count - 1) : 0;
+        double ratio = units.Count > 1 ? Math.Min(1, (double)start / (units.Count - 1)) : 0;
         return new RenderedTextSelection(selected, prefix, suffix, ratio);
     }
 

@@ -63,6 +63,16 @@ public sealed class EngineTests
     }
 
     [Fact]
+    public void CaretAfterTheLastCharacterMapsBackToTheEnd()
+    {
+        var mapper = new RenderedSourceMapper(Source, RenderMode.Markdown);
+        var rendered = mapper.RenderedSelection(new SourceTextRange(Source.Length, 0));
+
+        Assert.Equal("", rendered.Suffix);
+        Assert.Equal(new SourceTextRange(Source.TrimEnd().Length, 0), mapper.SourceRange(rendered));
+    }
+
+    [Fact]
     public void EditorRenderSpansTopLevelBlocksAndTheOutlineHeading()
     {
         var html = SwiftEngine.RenderMarkdownEditor(Source, RenderTheme.System, emitSourceSpans: true);
