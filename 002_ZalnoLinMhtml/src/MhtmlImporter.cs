@@ -30,7 +30,8 @@ public static partial class MhtmlImporter
         var html = DecodeText(rootHtml);
         html = RemoveScripts(html);
         // Runs before the VML pass, so a block whose condition names mso is removed here with its
-        // content, up to the first following endif.
+        // content, up to the first following endif; a "!mso" block revealed to other browsers keeps
+        // its content.
         html = RemoveMsoConditionalComments(html);
         html = RemoveVmlFallbacks(html);
         html = RemoveSupportLinks(html);
@@ -303,7 +304,7 @@ public static partial class MhtmlImporter
         NoScriptRegex().Replace(ScriptRegex().Replace(html, ""), "");
 
     private static string RemoveMsoConditionalComments(string html) =>
-        MsoConditionalRegex().Replace(html, "");
+        MsoConditionalRegex().Replace(html, "$1");
 
     /// <summary>
     /// Drops whole "gte vml" comment blocks first, then strips the &lt;![if ...]&gt; and
@@ -364,7 +365,7 @@ public static partial class MhtmlImporter
     [GeneratedRegex("<noscript\\b[^>]*>.*?</noscript>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]
     private static partial Regex NoScriptRegex();
 
-    [GeneratedRegex("<!--\\s*\\[if[^\\]]*\\bmso\\b[^\\]]*\\]>.*?<!\\s*\\[endif\\]\\s*-->", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]
+    [GeneratedRegex("<!--\\s*\\[if\\s+!\\s*mso\\b[^\\]]*\\]><!-->(.*?)<!--<!\\[endif\\]-->|<!--\\s*\\[if[^\\]]*\\bmso\\b[^\\]]*\\]>.*?<!\\s*\\[endif\\]\\s*-->", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]
     private static partial Regex MsoConditionalRegex();
 
     [GeneratedRegex("<!--\\s*\\[if\\s+gte\\s+vml\\b[^\\]]*\\]>.*?<!\\s*\\[endif\\]\\s*-->", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant)]

@@ -43,6 +43,16 @@ public sealed class MhtmlTests
         Assert.Equal(["missing.png"], result.UnresolvedReferences);
     }
 
+    [Fact]
+    public async Task MsoBlocksGoButNotMsoContentStays()
+    {
+        var result = await Import(Archive(
+            "<!--[if mso]><p>Word</p><![endif]--><!--[if !mso]><!--><p>Web</p><!--<![endif]-->",
+            "Content-Type: image/png\r\nContent-ID: <img1@x>"));
+
+        Assert.Equal("<p>Web</p>", result.Html.Trim());
+    }
+
     [Theory]
     [InlineData("Content-Type: image/png\r\nContent-ID: <img1@x>", "cid:img1@x", "image/png")]
     [InlineData("Content-Type: application/octet-stream\r\nContent-Location: pic.bin", "pic.bin", "image/png")]
