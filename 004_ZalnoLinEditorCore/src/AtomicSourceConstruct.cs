@@ -9,8 +9,8 @@ namespace ZalnoLin.EditorCore;
 public static partial class AtomicSourceConstruct
 {
     /// <summary>
-    /// How far a match can reach from the probe offset. The four constructs
-    /// are short, so one window's worth of source is always enough.
+    /// How far the window reaches past the offset on the side away from the
+    /// construct, whose own side can be any length.
     /// </summary>
     private const int WindowReach = 8192;
 
@@ -70,10 +70,10 @@ public static partial class AtomicSourceConstruct
             }
         }
 
-        // Only one window around the offset is searched, rather than the
-        // whole file, which keeps the regex work bounded in large documents.
-        var windowStart = Math.Max(0, offset - WindowReach);
-        var windowEnd = Math.Min(source.Length, offset + WindowReach);
+        // The window runs to the document's edge on the construct's side, so a
+        // long image or SVG is never cut, and WindowReach past the offset on the other.
+        var windowStart = direction == AtomicDirection.Backward ? 0 : Math.Max(0, offset - WindowReach);
+        var windowEnd = direction == AtomicDirection.Backward ? Math.Min(source.Length, offset + WindowReach) : source.Length;
         var window = source[windowStart..windowEnd];
 
         // Patterns are tried in array order, and the first qualifying match is returned.
@@ -149,7 +149,7 @@ public static partial class AtomicSourceConstruct
     /// rejects tags such as "svgx".
     /// </summary>
     [GeneratedRegex(
-        @"^[ \t]*```[ \t]*(?:mermaid|svg)\b[\s\S]*?^[ \t]*```[ \t]*$",
+        @"^[ \t]*```[ \t]*(?:mermaid|svg)\b[\s\S]*?^[ \t]*```[ \t]*(?=\r?$)",
         RegexOptions.CultureInvariant | RegexOptions.Multiline)]
     private static partial Regex DiagramFenceRegex();
 

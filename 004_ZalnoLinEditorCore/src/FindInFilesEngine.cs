@@ -91,7 +91,7 @@ public static class FindInFilesEngine
             int windowEnd = Math.Min(lineEnd, matchEnd + SnippetContext);
             hits.Add(new FindInFilesHit(
                 start, length, line, s - lineStart,
-                Compact(text[s..Math.Min(s + length, text.Length)]),
+                Compact(text[s..matchEnd]),
                 (windowStart > lineStart ? "…" : "") + Compact(text[windowStart..s]).TrimStart(' ', '\t'),
                 Compact(windowEnd <= matchEnd ? "" : text[matchEnd..windowEnd]) + (windowEnd < lineEnd ? "…" : "")));
         }
@@ -279,10 +279,10 @@ public static class FindInFilesEngine
         // A NUL byte means binary: skip rather than return mojibake the user can't search.
         if (Array.IndexOf(data, (byte)0, 0, Math.Min(data.Length, 8192)) >= 0) return null;
         int offset = data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF ? 3 : 0;
-        // Strict UTF-8 throws on invalid bytes; the fallback then decodes everything as Latin-1,
+        // Strict UTF-8 throws on invalid bytes; the fallback then decodes the same bytes as Latin-1,
         // which can't fail.
         try { return new UTF8Encoding(false, true).GetString(data, offset, data.Length - offset); }
-        catch (DecoderFallbackException) { return Encoding.Latin1.GetString(data); }
+        catch (DecoderFallbackException) { return Encoding.Latin1.GetString(data, offset, data.Length - offset); }
     }
 
     /// <summary>The folder under root a path lives in, for the group header.</summary>

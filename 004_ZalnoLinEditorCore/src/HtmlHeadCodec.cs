@@ -305,6 +305,10 @@ public static class HtmlHeadCodec
   private static (int start, int length)? TitleElementRange(string html)
   {
     Match match = TitleRegex.Match(html);
+    while (match.Success && match.Groups[1].Success)
+    {
+      match = match.NextMatch();
+    }
     return match.Success ? (match.Index, match.Length) : null;
   }
 
@@ -398,10 +402,11 @@ public static class HtmlHeadCodec
   }
 
   /// <summary>
-  /// Singleline lets a title span several lines. The lazy match stops at the first closing tag.
+  /// Singleline lets a title span several lines. The lazy match stops at the first closing tag;
+  /// an inline SVG graphic matches whole (group 1), so its own title is passed over.
   /// </summary>
   private static readonly Regex TitleRegex = new(
-    @"<title\b[^>]*>.*?</title\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
+    @"(<svg\b.*?</svg\s*>)|<title\b[^>]*>.*?</title\s*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
   private static readonly Regex MetaRegex = new(
     @"<meta\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
   private static readonly Regex HeadOpenRegex = new(

@@ -50,7 +50,10 @@ public static class MarkdownInlineFormatting
         // Toggle: the span already carries this delimiter, so it is peeled off.
         if (selected.Length >= delimiter.Length * 2
             && selected.StartsWith(delimiter, StringComparison.Ordinal)
-            && selected.EndsWith(delimiter, StringComparison.Ordinal))
+            && selected.EndsWith(delimiter, StringComparison.Ordinal)
+            && (format == InlineFormat.Bold
+                || (selected.Length - selected.TrimStart('*').Length) % 2 == 1
+                && (selected.Length - selected.TrimEnd('*').Length) % 2 == 1))
         {
             string inner = selected[delimiter.Length..^delimiter.Length];
             return new InlineFormatEdit(

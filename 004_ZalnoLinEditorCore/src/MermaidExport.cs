@@ -213,9 +213,10 @@ public static partial class MermaidExport
 
     /// <summary>
     /// \A and \z make the element span the whole block, and \1 forces the same closing tag.
-    /// Singleline lets the content span lines, and the greedy match runs to the last closing tag.
+    /// Singleline lets the content span lines, and the content holds no closing tag, so a block of
+    /// two elements fails.
     /// </summary>
-    [GeneratedRegex(@"\A<(pre|div)\b([^>]*)>(.*)</\1>\z",
+    [GeneratedRegex(@"\A<(pre|div)\b([^>]*)>((?:(?!</\1>).)*)</\1>\z",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline)]
     private static partial Regex HtmlElementRegex();
 

@@ -164,14 +164,14 @@ public static class RenderPaneSourceEditing
     }
 
     /// <summary>
-    /// Inside a list item, a hard break indents the next line past a two-character marker so it
-    /// stays in the item; elsewhere it uses two trailing spaces.
+    /// A hard break uses two trailing spaces; inside a list item it also indents the next line past
+    /// a two-character marker so it stays in the item.
     /// </summary>
     public static string HardLineBreak(string source, int location)
     {
         ArgumentNullException.ThrowIfNull(source);
         return ListItemIndent(source, location) is { } indent
-            ? "\n" + new string(' ', indent + 2)
+            ? "  \n" + new string(' ', indent + 2)
             : "  \n";
     }
 

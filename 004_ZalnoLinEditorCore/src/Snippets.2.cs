@@ -234,7 +234,7 @@ public static class Snippets
         new Snippet("Task List",          "- [ ] $|\n- [x] Done",                          "Lists"),
         new Snippet("Definition List",     "**Term**\n    $|\n\n**Second term**\n    Its definition", "Lists"),
         new Snippet("Blockquote",         "> $|",                                          "Block"),
-        new Snippet("Horizontal Rule",    "\n---\n$|",                                       "Block"),
+        new Snippet("Horizontal Rule",    "\n\n---\n$|",                                     "Block"),
         new Snippet("Code Block",         "```\n$|\n```",                                    "Block"),
         new Snippet("Code Block (tilde)",  "~~~\n$|\n~~~",                                    "Block"),
         new Snippet("Code Block (lang)",   "```swift\n$|\n```",                                  "Block"),

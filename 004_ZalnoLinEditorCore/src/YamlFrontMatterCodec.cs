@@ -369,9 +369,14 @@ public static class YamlFrontMatterCodec
             }
 
             // A line that is not a key and not trivia continues the previous entry. Trivia in
-            // between is flushed first, so a comment between a key and its indented values becomes
-            // its own keyless entry. The values that follow then attach to that keyless entry, not
-            // to the key.
+            // between goes with it, so a comment or blank line between a key and its indented
+            // values stays with the key.
+            if (entries.Count > 0)
+            {
+                entries[^1].Lines.AddRange(trivia);
+                trivia.Clear();
+            }
+
             FlushTrivia();
             if (entries.Count == 0)
             {
@@ -597,9 +602,9 @@ public static class YamlFrontMatterCodec
     /// </summary>
     private static bool IsPlainSafe(string value)
     {
-        // Leading or trailing whitespace would be lost in a plain scalar, so such values are
-        // quoted.
-        if (value.Length == 0 || value != value.Trim())
+        // Leading or trailing whitespace would be lost in a plain scalar, and a line break would
+        // split the entry, so such values are quoted.
+        if (value.Length == 0 || value != value.Trim() || value.IndexOfAny(['\r', '\n']) >= 0)
         {
             return false;
         }
@@ -658,10 +663,10 @@ public static class YamlFrontMatterCodec
         }
 
         // A trailing comment is cut only when " #" has a space before the hash, so a value such as
-        // C#7 keeps its hash. Quoted values never reach this line, so a " #" inside quotes is not
-        // treated as a comment.
+        // C#7 keeps its hash. Wholly quoted values never reach this line, so a " #" inside quotes is
+        // not treated as a comment; a quoted value before a comment is unquoted once the comment is cut.
         var comment = trimmed.IndexOf(" #", StringComparison.Ordinal);
-        return comment < 0 ? trimmed : trimmed[..comment].Trim();
+        return comment < 0 ? trimmed : Unquote(trimmed[..comment]);
     }
 
     /// <summary>
@@ -676,14 +681,16 @@ public static class YamlFrontMatterCodec
             body = body[1..];
         }
 
-        if (body.EndsWith(']'))
+        var close = body.LastIndexOf(']');
+        if (close >= 0)
         {
-            body = body[..^1];
+            body = body[..close];
         }
 
         var items = new List<string>();
         var current = new System.Text.StringBuilder();
         char? quote = null;
+        var escaped = false;
         // Commas inside a quoted item do not split it. The quote character is appended along with
         // the text so that Unquote can strip it afterwards. A doubled '' inside a single-quoted
         // item closes and reopens the quote, and the item stays whole.
@@ -692,11 +699,12 @@ public static class YamlFrontMatterCodec
             if (quote is { } q)
             {
                 current.Append(ch);
-                if (ch == q)
+                if (ch == q && !escaped)
                 {
                     quote = null;
                 }
 
+                escaped = q == '"' && ch == '\\' && !escaped;
                 continue;
             }
 

@@ -106,9 +106,16 @@ public sealed class EditingTests
     public void SnippetInsertionPlacesTheCaret(string body, string text, int offset) =>
         Assert.Equal(new SnippetInsertion(text, offset), SnippetInsertion.From(body));
 
+    [Fact]
+    public void HorizontalRuleSnippetIsNotASetextUnderline() =>
+        Assert.StartsWith("\n\n---", Snippets.Markdown.Single(snippet => snippet.Name == "Horizontal Rule").Body);
+
     [Theory]
     [InlineData(InlineFormat.Bold, "say hi", 4, 2, 4, 2, "**hi**", 4, 6)]
     [InlineData(InlineFormat.Bold, "say **hi**", 4, 6, 4, 6, "hi", 4, 2)]
+    [InlineData(InlineFormat.Italic, "say **hi**", 4, 6, 4, 6, "***hi***", 4, 8)]
+    [InlineData(InlineFormat.Italic, "***hi***", 0, 8, 0, 8, "**hi**", 0, 6)]
+    [InlineData(InlineFormat.Italic, "*hi*", 0, 4, 0, 4, "hi", 0, 2)]
     [InlineData(InlineFormat.Italic, "ab", 1, 0, 1, 0, "**", 2, 0)]
     [InlineData(InlineFormat.Bold, "**hi**", 4, 0, 4, 0, "", 6, 0)]
     [InlineData(InlineFormat.Italic, "*hi**", 3, 0, 3, 0, "**", 4, 0)]
@@ -126,8 +133,18 @@ public sealed class EditingTests
     [InlineData("x\n\n<img src=\"a\">", 1, AtomicDirection.Forward, 1, 15)]
     [InlineData("<svg><rect/></svg>z", 18, AtomicDirection.Backward, 0, 18)]
     [InlineData("```mermaid\ngraph TD\n```\n", 23, AtomicDirection.Backward, 0, 23)]
+    [InlineData("```mermaid\r\ngraph TD\r\n```\r\nx", 25, AtomicDirection.Backward, 0, 25)]
+    [InlineData("x\r\n```svg\r\n<svg/>\r\n```\r\ny", 1, AtomicDirection.Forward, 1, 21)]
     public void AtomicSpansSitAtTheCaret(string source, int offset, AtomicDirection direction, int start, int length) =>
         Assert.Equal((start, length), AtomicSourceConstruct.SpanAdjacentTo(offset, source, direction));
+
+    [Fact]
+    public void LongAtomicSpansAreWhole()
+    {
+        var image = "![a](data:image/png;base64," + new string('A', 9000) + " \"t\")";
+        Assert.Equal((2, image.Length), AtomicSourceConstruct.SpanAdjacentTo(2 + image.Length, "x " + image, AtomicDirection.Backward));
+        Assert.Equal((2, image.Length), AtomicSourceConstruct.SpanAdjacentTo(2, "x " + image + " y", AtomicDirection.Forward));
+    }
 
     [Theory]
     [InlineData("x ![a](b.png)", 12, AtomicDirection.Backward)]
@@ -164,7 +181,8 @@ public sealed class EditingTests
         Assert.Equal(extent, RenderPaneSourceEditing.CharacterExtent(source, location));
 
     [Theory]
-    [InlineData("  - a", 5, "\n    ")]
+    [InlineData("  - a", 5, "  \n    ")]
+    [InlineData("1. a", 4, "  \n  ")]
     [InlineData("plain", 5, "  \n")]
     public void HardLineBreakStaysInTheItem(string source, int location, string insertion) =>
         Assert.Equal(insertion, RenderPaneSourceEditing.HardLineBreak(source, location));

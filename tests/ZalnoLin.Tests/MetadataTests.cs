@@ -20,6 +20,9 @@ public sealed class MetadataTests
 
         Assert.Equal("<html>\n<head>\n  <title>New &amp; &lt;b&gt;</title>\n  <meta name=\"keywords\" content=\"x, y\">\n</head>\n<body></body>\n</html>\n", written);
         Assert.Equal(new DocumentMetadata { Title = "New & <b>", Keywords = "x, y" }, DocumentMetadataCodec.Read(written, DocumentMetadataFormat.HtmlHead));
+        const string svg = "<head>\n</head>\n<body><svg><title>Chart</title></svg></body>";
+        Assert.Equal("", HtmlHeadCodec.Read(svg).Title);
+        Assert.Equal("<head>\n    <title>T</title>\n</head>\n<body><svg><title>Chart</title></svg></body>", HtmlHeadCodec.Write(new DocumentMetadata { Title = "T" }, svg));
     }
 
     [Fact]
@@ -69,6 +72,7 @@ public sealed class MetadataTests
 
         Assert.Equal(new DocumentMetadata { Title = "Hello: world", Author = "Ann, Bob", Keywords = "a, b, c", Date = "2024-05-01" }, metadata);
         Assert.Equal("---\ntitle: New\nauthor: Ann\nkeywords: [x, y]\ndate: 2024-05-01\ncustom: keep\n---\n# Body\n", written);
+        Assert.Equal("Hi", YamlFrontMatterCodec.Read("---\ntitle: \"Hi\" # greeting\n---\n").Title);
     }
 
     [Theory]
@@ -77,6 +81,7 @@ public sealed class MetadataTests
     [InlineData("C# 7: \"new\"", "title: \"C# 7: \\\"new\\\"\"")]
     [InlineData("-dash", "title: \"-dash\"")]
     [InlineData(@"C:\path", "title: \"C:\\\\path\"")]
+    [InlineData("line one\nline two", "title: \"line one\\nline two\"")]
     public void YamlScalarsAreQuotedOnlyWhenNeededAndReadBack(string title, string line)
     {
         var written = YamlFrontMatterCodec.Write(new DocumentMetadata { Title = title }, "");
@@ -95,6 +100,10 @@ public sealed class MetadataTests
         Assert.Null(YamlFrontMatterCodec.FrontMatterRange(rules));
         Assert.Equal("---\r\ntitle: T\r\n---\r\n\r\nx\r\n", YamlFrontMatterCodec.Write(new DocumentMetadata { Title = "T" }, "x\r\n"));
         Assert.Equal("---\ntitle: T\n---\n\n" + rules, YamlFrontMatterCodec.Write(new DocumentMetadata { Title = "T" }, rules));
+        // A comment or blank line between a key and its items keeps the items with the key.
+        const string spaced = "---\nkeywords:\n  # tags\n\n  - a\n  - b\n---\n";
+        Assert.Equal("a, b", YamlFrontMatterCodec.Read(spaced).Keywords);
+        Assert.Equal("---\nkeywords: c\n---\n", YamlFrontMatterCodec.Write(new DocumentMetadata { Keywords = "c" }, spaced));
     }
 
     [Fact]
