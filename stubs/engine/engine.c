@@ -1,6 +1,6 @@
 /* Plain stand-in for the native rendering/conversion engine ZalnoLinEngine, which is not part of
  * this source. It is not the real renderer: each export computes its answer from its input in the
- * plainest form that lets the callers in 003_ZalnoLinInterop and the app do their job.
+ * plainest form that lets the callers in ZalnoLin.Interop and the app do their job.
  * This file: buffers, results, JSON, mode detection, rendering, Markdown escaping, rich paste. */
 #include "engine.h"
 #include <ctype.h>

@@ -7,7 +7,7 @@ using System.Windows.Media;
 namespace ZalnoLin.App;
 
 /// <summary>
-/// Places the controls that MainWindow.4 creates: toolbar, tab strip, the source and render panes
+/// Places the controls that MainWindow.Controls.cs creates: toolbar, tab strip, the source and render panes
 /// side by side, the help and settings overlays and the status bar, with the item templates of the
 /// tab strip, the outline, the Find in Files tree and the rendered page's match list.
 /// </summary>
