@@ -1,23 +1,7 @@
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Microsoft.Win32;
-using System.Collections.Concurrent;
-using System.IO;
-using System.Net.Http;
-using System.Text.Json;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using AvalonEditor = ICSharpCode.AvalonEdit;
-using AvalonSearch = ICSharpCode.AvalonEdit.Search;
-using TextDocument = ICSharpCode.AvalonEdit.Document;
-using TextHighlighting = ICSharpCode.AvalonEdit.Highlighting;
-using System.ComponentModel;
-using System.Windows.Threading;
-using ZalnoLin.Mhtml;
-using ZalnoLin.Interop;
-using Path = System.IO.Path;
-using Microsoft.Win32.SafeHandles;
 
 namespace ZalnoLin.App
 {

@@ -1,11 +1,6 @@
-using Microsoft.Win32;
-using System.ComponentModel;
 using System.IO;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
 using ZalnoLin.EditorCore;
 using ZalnoLin.Interop;
 using ZalnoLin.Mhtml;

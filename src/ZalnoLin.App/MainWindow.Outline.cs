@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ICSharpCode.AvalonEdit.Highlighting;
-using Microsoft.Web.WebView2.Core;
-using ZalnoLin.EditorCore;
 using ZalnoLin.Interop;
-using ZalnoLin.Mhtml;
 
 namespace ZalnoLin.App;
 

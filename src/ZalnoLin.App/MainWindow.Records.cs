@@ -1,21 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Timers;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Media3D;
-using System.Windows.Media.TextFormatting;
-using System.Windows.Threading;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Rendering;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Win32;
-using ZalnoLin.App.Services;
 using ZalnoLin.EditorCore;
-using ZalnoLin.Interop;
 
 namespace ZalnoLin.App;
 

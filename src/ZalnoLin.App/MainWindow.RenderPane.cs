@@ -1,4 +1,3 @@
-using System.Windows.Controls;
 using ZalnoLin.Interop;
 
 namespace ZalnoLin.App;

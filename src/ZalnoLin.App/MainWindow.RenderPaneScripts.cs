@@ -1,12 +1,3 @@
-using System.Buffers;
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Web.WebView2.Core;
-using ZalnoLin.EditorCore;
-using ZalnoLin.Interop;
-using ZalnoLin.Mhtml;
-
 namespace ZalnoLin.App;
 
 public partial class MainWindow

@@ -1,9 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using ICSharpCode.AvalonEdit.Folding;
-using ICSharpCode.AvalonEdit.Rendering;
-
 namespace ZalnoLin.App
 {
     /// <summary>Source-pane document state and render offset mapping for MainWindow.</summary>

@@ -1,6 +1,5 @@
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using System;
 using System.IO;
 using System.Linq;
 using System.Xml;

@@ -1,6 +1,3 @@
-using System.Windows;
-using Microsoft.Web.WebView2.Wpf;
-
 namespace ZalnoLin.App;
 
 /// <summary>

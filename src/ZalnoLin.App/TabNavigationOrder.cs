@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-
 namespace ZalnoLin.App
 {
     /// <summary>

@@ -1,4 +1,3 @@
-using System.CodeDom.Compiler;
 using System.Text;
 using System.Text.RegularExpressions;
 
