@@ -604,8 +604,8 @@ function brarinixWhenReady(install) {
       }
       // Nothing before the caret inside this container. The container
       // itself may be inside a block, or have blocks before it.
-      var owner2 = container.closest && container.closest('[data-srcmap]');
-      if (owner2) { return { block: owner2, atEnd: true }; }
+      var mappedAncestor = container.closest && container.closest('[data-srcmap]');
+      if (mappedAncestor) { return { block: mappedAncestor, atEnd: true }; }
       if (container === document.body || !container.parentNode) { return null; }
       var parent = container.parentNode;
       index = Array.prototype.indexOf.call(parent.childNodes, container);

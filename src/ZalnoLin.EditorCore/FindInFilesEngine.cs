@@ -139,35 +139,35 @@ public static class FindInFilesEngine
 
     static Regex BuildGlob(string pattern)
     {
-        var positions = new StringBuilder("^");
+        var regex = new StringBuilder("^");
         for (int index = 0; index < pattern.Length; index++)
         {
             char character = pattern[index];
-            if (character == '*') positions.Append(".*");
-            else if (character == '?') positions.Append('.');
+            if (character == '*') regex.Append(".*");
+            else if (character == '?') regex.Append('.');
             else if (character == '[')
             {
                 // A set needs at least one character before ']', so "[]" is matched literally; an
                 // unclosed '[' is also literal.
                 int close = index + 2 <= pattern.Length ? pattern.IndexOf(']', index + 2) : -1;
-                if (close < 0) { positions.Append(@"\["); continue; }
+                if (close < 0) { regex.Append(@"\["); continue; }
                 string set = pattern[(index + 1)..close];
                 // Both "!" and "^" negate a set, so [!a] and [^a] mean the same.
                 bool negated = set.StartsWith('!') || set.StartsWith('^');
                 if (negated) set = set[1..];
-                positions.Append('[');
-                if (negated) positions.Append('^');
+                regex.Append('[');
+                if (negated) regex.Append('^');
                 // Set contents pass through to the regex class with only backslash and '['
                 // escaped, so ranges such as a-z keep working.
-                positions.Append(set.Replace(@"\", @"\\").Replace("[", @"\["));
-                positions.Append(']');
+                regex.Append(set.Replace(@"\", @"\\").Replace("[", @"\["));
+                regex.Append(']');
                 index = close;
             }
-            else positions.Append(Regex.Escape(character.ToString()));
+            else regex.Append(Regex.Escape(character.ToString()));
         }
-        positions.Append('$');
+        regex.Append('$');
         // Anchored and case-insensitive, so the glob must match the whole name regardless of case.
-        return new Regex(positions.ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
+        return new Regex(regex.ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
     }
 
     public static bool IsExcluded(string name, IReadOnlyList<string> patterns) =>

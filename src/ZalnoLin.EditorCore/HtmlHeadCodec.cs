@@ -37,7 +37,7 @@ public static class HtmlHeadCodec
   /// </summary>
   private static (string name, string element)[] TemplateElements(string cursor)
   {
-    (string name, string element) entries = ("title", "<title>" + cursor + "</title>");
+    (string name, string element) titleEntry = ("title", "<title>" + cursor + "</title>");
     (string name, string element)[] metaEntries = new(string, string)[]
     {
       (AuthorName, "<meta name=\"author\" content=\"\">"),
@@ -47,7 +47,7 @@ public static class HtmlHeadCodec
       (CopyrightName, "<meta name=\"copyright\" content=\"\">")
     };
     (string name, string element)[] result = new(string, string)[metaEntries.Length + 1];
-    result[0] = entries;
+    result[0] = titleEntry;
     metaEntries.CopyTo(result, 1);
     return result;
   }

@@ -83,7 +83,7 @@ public static class MarkdownInlineFormatting
             return null;
         }
 
-        int lineStart = RenderPaneSourceEditing.LineRange(text, location).Item1;
+        int lineStart = RenderPaneSourceEditing.LineRange(text, location).Start;
         if (location <= lineStart) return null;
         // Only steps over when the same delimiter appears earlier on the line, meaning this one
         // closes a span.

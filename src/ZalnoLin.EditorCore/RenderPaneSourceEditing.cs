@@ -2,7 +2,7 @@ namespace ZalnoLin.EditorCore;
 
 /// <summary>
 /// Pure source-model decisions for rendered-pane editing.  Windows owns cursor,
-/// attributes, and Scintilla; the accepted decisions live here so they can be
+/// attributes, and the editor control; the accepted decisions live here so they can be
 /// tested without a Win32 runtime or document window.
 /// </summary>
 public static class RenderPaneSourceEditing
@@ -78,8 +78,8 @@ public static class RenderPaneSourceEditing
         var (lineStart, lineLength) = LineRange(source, Math.Max(0, location - 1));
         // Counts the characters from the caret to the end of its line, newline included, so only
         // whitespace may follow the marker.
-        var caretInLine = Math.Max(0, lineStart + lineLength - location);
-        return string.IsNullOrWhiteSpace(source[location..Math.Min(location + caretInLine, source.Length)])
+        var afterCaret = Math.Max(0, lineStart + lineLength - location);
+        return string.IsNullOrWhiteSpace(source[location..Math.Min(location + afterCaret, source.Length)])
             ? (markerStart, markerLength)
             : null;
     }

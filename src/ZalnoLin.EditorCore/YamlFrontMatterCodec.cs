@@ -126,7 +126,7 @@ public static class YamlFrontMatterCodec
     //  Properties insertion
     // ============================================================
 
-    private static (string Line, string Value)[] TemplateLines(string cursor) =>
+    private static (string Key, string Value)[] TemplateLines(string cursor) =>
     [
         (TitleKey, cursor),
         (AuthorKey, string.Empty),
@@ -159,7 +159,7 @@ public static class YamlFrontMatterCodec
     /// </remarks>
     public static DocumentPropertiesInsertion? PropertiesTemplate(string text, string cursor)
     {
-        (string Line, string Value)[] template = TemplateLines(cursor);
+        (string Key, string Value)[] template = TemplateLines(cursor);
         var range = FrontMatterRange(text);
         var newline = NewlineOf(text);
         if (range is null)
@@ -174,7 +174,7 @@ public static class YamlFrontMatterCodec
         var entries = ParseEntries(BodyText(text, range.Value));
         // Keys are matched case-insensitively. "Title:" therefore counts as present, and no second
         // title line is added.
-        var missing = template.Where(line => EntryIndex(line.Line, entries) is null).ToList();
+        var missing = template.Where(line => EntryIndex(line.Key, entries) is null).ToList();
         // The missing lines go at the start of the closing fence's line, each followed by a
         // newline, so they land just inside the block.
         var insert = ClosingFenceLocation(text);
