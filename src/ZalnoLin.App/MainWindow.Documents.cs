@@ -207,7 +207,7 @@ public partial class MainWindow : Window
             document.PaneVisibility)).ToArray();
         var activeDocumentId = activeDocument?.Id;
         // Compression is deferred into the returned factory, so a background save can run it off
-        // the UI thread. The leading 1 is the snapshot's first argument.
+        // the UI thread. The leading 1 is the snapshot's version.
         return () => new EditorSessionSnapshot(
             1,
             activeDocumentId,

@@ -552,7 +552,7 @@ public partial class MainWindow
         UpdateEditorDisplayButtons();
     }
 
-    private void SettingsZoomOutButton_Click(object sender, RoutedEventArgs e) => AdjustEditorZoom(-0.1);
+    private void SettingsZoomOutButton_Click(object sender, RoutedEventArgs e) => AdjustEditorZoom(-EditorZoomStep);
 
     private void SettingsZoomResetButton_Click(object sender, RoutedEventArgs e) => SetEditorZoom(1);
 

@@ -86,8 +86,7 @@ namespace ZalnoLin.App
             var color = foreground is null ? "" : $"color:#{foreground.Color.R:X2}{foreground.Color.G:X2}{foreground.Color.B:X2};";
             // Every inline gets a span with an explicit font size. The invariant culture keeps the
             // decimal point a dot, so 10.5 is written as "10.5px" and never "10,5px".
-            content = $"<span style=\"{color}font-size:{inline.FontSize.ToString(System.Globalization.CultureInfo.InvariantCulture)}px\">{content}</span>";
-            return content;
+            return $"<span style=\"{color}font-size:{inline.FontSize.ToString(System.Globalization.CultureInfo.InvariantCulture)}px\">{content}</span>";
         }
         private static string ImageHtml(System.Windows.Controls.Image image)
         {

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace ZalnoLin.EditorCore;
 
 /// <summary>
-/// One cleared top-level block and its live replacement (P9.2).  Adopt it into
+/// One cleared top-level block and its live replacement.  Adopt it into
 /// the rendered buffer only with a whole-buffer attribute clear; otherwise a
 /// narrower ready-bit clear can leave older output across the block.
 /// </summary>
@@ -21,7 +21,7 @@ public readonly record struct SelectiveRenderChange(int Start, int Length, int N
 
 /// <summary>
 /// Char-level comparison and replacement-block selection for the deferred
-/// selective render (P9.2).  The render worker consults it only after
+/// selective render.  The render worker consults it only after
 /// verifying that the generation applied to the buffer is committed verbatim.
 /// </summary>
 public static partial class SelectiveRender

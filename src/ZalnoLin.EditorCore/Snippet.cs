@@ -2,7 +2,7 @@ namespace ZalnoLin.EditorCore;
 
 /// <summary>
 /// One snippet: a body inserted at the caret, usually by typing its name in the
-/// palette (foundations §5.6, P7.8).
+/// palette.
 ///
 /// A body carries a literal <c>$|</c> marker where the caret lands once it is
 /// inserted.  Bodies without a marker leave the caret at their end.
